@@ -1,0 +1,668 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Photon.Pun;
+using UnityEngine;
+
+namespace FanRunnerTestClone
+{
+    public sealed partial class Plugin : BaseUnityPlugin
+    {
+        /// <summary>
+        /// A result that is not enumerable gives only its count and type. Otherwise up to 8 entries
+        /// are listed, each with its distance from the requested position.
+        /// </summary>
+        private static string DescribeOoglySpawnResults(object spawned, Vector3 requestedPosition)
+        {
+            IEnumerable entries = spawned as IEnumerable;
+            if (entries == null)
+            {
+                return "count=" + GetCollectionCount(spawned) + "; returned type=" + (spawned != null ? spawned.GetType().FullName : "<null>");
+            }
+
+            string details = string.Empty;
+            int described = 0;
+            foreach (object entry in entries)
+            {
+                if (described >= 8)
+                {
+                    details += " | ...";
+                    break;
+                }
+                Component entryComponent = entry as Component;
+                GameObject entryObject = entry as GameObject;
+                Transform entryTransform = entryComponent != null ? entryComponent.transform : (entryObject != null ? entryObject.transform : null);
+                string text = entryTransform != null
+                    ? entry.GetType().Name + "@" + entryTransform.position.ToString("F2") + " (delta=" + Vector3.Distance(entryTransform.position, requestedPosition).ToString("F2") + "m)"
+                    : (entry != null ? entry.GetType().Name : "<null>");
+                details += (described == 0 ? string.Empty : " | ") + text;
+                described++;
+            }
+            // described stays zero only when the sequence yielded no entries at all. Entries
+            // without a transform are still listed by type name.
+            return "count=" + GetCollectionCount(spawned) + "; " + (described == 0 ? "no transform entries" : details);
+        }
+
+        private void CleanupOoglyClone()
+        {
+            // Clearing the flag together with the spawn method takes Oogly out of the ready
+            // choices until it is built again.
+            _ooglyRegistered = false;
+            UnityEngine.Object setupObject = _ooglyCloneSetup as UnityEngine.Object;
+            if (_ooglyCloneSetup is UnityEngine.Object) UnityEngine.Object.Destroy(setupObject);
+            _ooglyCloneSetup = null;
+            _ooglySpawnEnemyMethod = null;
+            if (_ooglyPrefabHolder != null) UnityEngine.Object.Destroy(_ooglyPrefabHolder);
+            _ooglyPrefabHolder = null;
+        }
+
+        // Before the director picks its enemies, finish any pending mod-mob
+        // registration and keep our setups out of the native pools.
+        private static void EnemyDirectorPickEnemiesPrefix(object __instance)
+        {
+            Plugin plugin = _randomSpawnPlugin;
+            if (plugin == null) return;
+
+            try
+            {
+                // Each build is retried on every PickEnemies call while its flag is still false.
+                // Oogly stops being retried once it is marked as permanently failed.
+                if (!plugin._registered) plugin.TryBuildClone();
+                if (!plugin._huntsmanRegistered) plugin.TryBuildHuntsmanClone();
+                if (!plugin._ooglyRegistered && !plugin._ooglyBuildFailedPermanently) plugin.TryBuildOoglyClone();
+                if (!plugin._witchRegistered) plugin.TryFindWitchSetup();
+                // Runs on every PickEnemies call, so setups added back to the pools since the last
+                // pass are removed again before selection.
+                plugin.EnsureRandomEnemySetupsInDifficultyPools(__instance);
+            }
+            catch (Exception exception)
+            {
+                // The exception is swallowed so the game's own PickEnemies still runs.
+                plugin.Logger.LogWarning("[RandomSpawn] Pre-selection registration will retry on the next director tick: " + Unwrap(exception));
+            }
+        }
+
+        private bool RegisterRandomEnemySetup(object setupClone, object originalSetup, string label)
+        {
+            UnityEngine.Object cloneObject = setupClone as UnityEngine.Object;
+            UnityEngine.Object originalObject = originalSetup as UnityEngine.Object;
+            if (cloneObject == null || originalObject == null)
+            {
+                Logger.LogWarning("[RandomSpawn] " + label + " setup could not be linked to its original EnemySetup; manual F6 spawn remains available.");
+                return false;
+            }
+
+            for (int i = 0; i < _randomEnemySetupRegistrations.Count; i++)
+            {
+                // The (object) cast makes this a reference check. Registering the same clone twice
+                // returns true without adding a second entry.
+                if ((object)_randomEnemySetupRegistrations[i].Clone == cloneObject) return true;
+            }
+
+            var registration = new RandomEnemySetupPair();
+            registration.Original = originalObject;
+            registration.Clone = cloneObject;
+            registration.Label = label;
+            _randomEnemySetupRegistrations.Add(registration);
+            // Passing null makes the pool cleanup look up EnemyDirector.instance itself. If no
+            // director exists yet, the prefix does the cleanup later.
+            EnsureRandomEnemySetupsInDifficultyPools(null);
+            Logger.LogInfo("[RandomSpawn] " + label + " registered for the host-side guaranteed random level spawn; its setup is kept out of the native rarity pools.");
+            return true;
+        }
+
+        private void EnsureRandomEnemySetupsInDifficultyPools(object directorInstance)
+        {
+            if (directorInstance == null)
+            {
+                Type directorType = FindLoadedType("EnemyDirector");
+                if (directorType == null) return;
+                directorInstance = GetStaticMember(directorType, "instance");
+            }
+            if (directorInstance == null) return;
+
+            string[] poolNames = new[] { "enemiesDifficulty1", "enemiesDifficulty2", "enemiesDifficulty3" };
+
+            // Remember which pools held the Witch setup before it is removed.
+            if (_witchSetup != null && _witchOriginalDifficultyPools.Count == 0)
+                CaptureWitchOriginalDifficultyPools(_witchSetup);
+
+            int removed = 0;
+            for (int p = 0; p < poolNames.Length; p++)
+            {
+                FieldInfo poolField = directorInstance.GetType().GetField(poolNames[p], InstanceFlags);
+                IList pool = poolField != null ? poolField.GetValue(directorInstance) as IList : null;
+                // Arrays and other fixed-size or read-only lists cannot take RemoveAt or Add, so
+                // those pools are skipped rather than throwing.
+                if (pool == null || pool.IsReadOnly || pool.IsFixedSize) continue;
+
+                // Remove our setups from the native rarity rolls.
+                for (int i = pool.Count - 1; i >= 0; i--)
+                {
+                    // The index runs from the end, so RemoveAt(i) only shifts entries that were
+                    // already checked.
+                    object candidate = pool[i];
+                    bool isOurSetup = false;
+                    for (int j = 0; j < _randomEnemySetupRegistrations.Count; j++)
+                    {
+                        RandomEnemySetupPair registration = _randomEnemySetupRegistrations[j];
+                        // candidate is typed object, so == is a reference comparison. Every copy
+                        // of a clone in every pool is removed.
+                        if (registration != null && registration.Clone != null && candidate == registration.Clone)
+                        {
+                            isOurSetup = true;
+                            break;
+                        }
+                    }
+                    // The Witch setup is not a clone and is not destroyed. It is only taken out of
+                    // the pools here and put back by RestoreWitchOriginalDifficultyPools.
+                    if (!isOurSetup && _witchSetup != null && candidate == _witchSetup) isOurSetup = true;
+
+                    if (!isOurSetup) continue;
+
+                    pool.RemoveAt(i);
+                    removed++;
+                }
+            }
+
+            if (removed > 0)
+            {
+                // Logged only when something was removed, so the repeated per-pick calls stay
+                // quiet.
+                Logger.LogInfo("[RandomSpawn] Removed " + removed + " duplicate mod-mob setup entr" + (removed == 1 ? "y" : "ies") + " from native difficulty pools. The guaranteed scheduler will spawn exactly one selected mod mob through REPOLib.");
+            }
+        }
+
+        private void CaptureWitchOriginalDifficultyPools(object witchSetup)
+        {
+            // Runs only once per session. Later calls keep the first snapshot until
+            // UnregisterRandomEnemySetups clears it.
+            if (witchSetup == null || _witchOriginalDifficultyPools.Count > 0) return;
+            Type directorType = FindLoadedType("EnemyDirector");
+            object director = directorType != null ? GetStaticMember(directorType, "instance") : null;
+            if (director == null) return;
+
+            string[] names = new[] { "enemiesDifficulty1", "enemiesDifficulty2", "enemiesDifficulty3" };
+            for (int n = 0; n < names.Length; n++)
+            {
+                FieldInfo field = director.GetType().GetField(names[n], InstanceFlags);
+                IList pool = field != null ? field.GetValue(director) as IList : null;
+                if (pool != null && ContainsReference(pool, witchSetup)) _witchOriginalDifficultyPools.Add(names[n]);
+            }
+        }
+
+        private void RestoreWitchOriginalDifficultyPools(object directorInstance)
+        {
+            if (_witchSetup == null || _witchOriginalDifficultyPools.Count == 0) return;
+            if (directorInstance == null)
+            {
+                Type directorType = FindLoadedType("EnemyDirector");
+                directorInstance = directorType != null ? GetStaticMember(directorType, "instance") : null;
+            }
+            if (directorInstance == null) return;
+
+            for (int n = 0; n < _witchOriginalDifficultyPools.Count; n++)
+            {
+                FieldInfo field = directorInstance.GetType().GetField(_witchOriginalDifficultyPools[n], InstanceFlags);
+                IList pool = field != null ? field.GetValue(directorInstance) as IList : null;
+                // The Witch is added only where it is missing, so calling this twice never
+                // duplicates it. A failure on one pool is logged and the other pools are still
+                // tried.
+                if (pool == null || pool.IsReadOnly || pool.IsFixedSize || ContainsReference(pool, _witchSetup)) continue;
+                try { pool.Add(_witchSetup); }
+                catch (Exception exception) { Logger.LogWarning("[RandomSpawn] Could not restore the Witch setup to " + _witchOriginalDifficultyPools[n] + ": " + Unwrap(exception)); }
+            }
+        }
+
+        /// <summary>
+        /// Compares by reference because both sides are typed object. A null list or null value
+        /// gives false.
+        /// </summary>
+        private static bool ContainsReference(IList list, object value)
+        {
+            if (list == null || value == null) return false;
+            for (int i = 0; i < list.Count; i++)
+                if (list[i] == value) return true;
+            return false;
+        }
+
+        private bool IsSetupInNativeDifficultyPool(object setup)
+        {
+            if (setup == null) return false;
+            Type directorType = FindLoadedType("EnemyDirector");
+            object director = directorType != null ? GetStaticMember(directorType, "instance") : null;
+            if (director == null) return false;
+            string[] poolNames = new[] { "enemiesDifficulty1", "enemiesDifficulty2", "enemiesDifficulty3" };
+            for (int p = 0; p < poolNames.Length; p++)
+            {
+                FieldInfo field = director.GetType().GetField(poolNames[p], InstanceFlags);
+                IList pool = field != null ? field.GetValue(director) as IList : null;
+                if (ContainsReference(pool, setup)) return true;
+            }
+            return false;
+        }
+
+        private void UnregisterRandomEnemySetups()
+        {
+            Type directorType = FindLoadedType("EnemyDirector");
+            object director = directorType != null ? GetStaticMember(directorType, "instance") : null;
+            string[] poolNames = new[] { "enemiesDifficulty1", "enemiesDifficulty2", "enemiesDifficulty3" };
+
+            // Collect every clone EnemySetup of this session, take them out of the
+            // difficulty pools and destroy them.
+            List<UnityEngine.Object> sessionCloneAssets = new List<UnityEngine.Object>();
+            for (int i = 0; i < _randomEnemySetupRegistrations.Count; i++)
+            {
+                RandomEnemySetupPair registration = _randomEnemySetupRegistrations[i];
+                if (registration != null && registration.Clone != null && !sessionCloneAssets.Contains(registration.Clone))
+                    sessionCloneAssets.Add(registration.Clone);
+            }
+            // The current setup fields are collected even if they never made it into the
+            // registration list, so unlinked clones are destroyed too.
+            UnityEngine.Object fiendAssetRef = _cloneSetup as UnityEngine.Object;
+            UnityEngine.Object huntsmanAssetRef = _huntsmanSetup as UnityEngine.Object;
+            UnityEngine.Object ooglyAssetRef = _ooglyCloneSetup as UnityEngine.Object;
+            if (fiendAssetRef != null && !sessionCloneAssets.Contains(fiendAssetRef))
+                sessionCloneAssets.Add(fiendAssetRef);
+            if (huntsmanAssetRef != null && !sessionCloneAssets.Contains(huntsmanAssetRef))
+                sessionCloneAssets.Add(huntsmanAssetRef);
+            if (ooglyAssetRef != null && !sessionCloneAssets.Contains(ooglyAssetRef))
+                sessionCloneAssets.Add(ooglyAssetRef);
+
+            // Without a director, the assets are still destroyed and the state still cleared. The
+            // Witch restore below then finds no director and re-adds nothing.
+            if (director != null)
+            {
+                // Remove (not null) our entries so no dead setups stay in the pools.
+                for (int p = 0; p < poolNames.Length; p++)
+                {
+                    FieldInfo poolField = director.GetType().GetField(poolNames[p], InstanceFlags);
+                    IList pool = poolField != null ? poolField.GetValue(director) as IList : null;
+                    if (pool == null || pool.IsReadOnly || pool.IsFixedSize) continue;
+                    for (int i = pool.Count - 1; i >= 0; i--)
+                    {
+                        object entry = pool[i];
+                        for (int j = 0; j < sessionCloneAssets.Count; j++)
+                        {
+                            if (entry == (object)sessionCloneAssets[j]) { pool.RemoveAt(i); break; }
+                        }
+                    }
+                }
+            }
+
+            for (int i = 0; i < sessionCloneAssets.Count; i++)
+            {
+                if (sessionCloneAssets[i] != null) UnityEngine.Object.Destroy(sessionCloneAssets[i]);
+            }
+            // The restore must come before the Clear below, because it reads the recorded pool
+            // names.
+            RestoreWitchOriginalDifficultyPools(director);
+            _witchOriginalDifficultyPools.Clear();
+            _randomEnemySetupRegistrations.Clear();
+            _cloneSetup = null;
+            _huntsmanSetup = null;
+            _ooglyCloneSetup = null;
+        }
+        /// <summary>
+        /// Also tries the BuildNavMesh hook on every call. Each hook sets its installed flag only
+        /// after at least one overload was patched, so a failed attempt is tried again on the next
+        /// call.
+        /// </summary>
+        private void TryInstallEnemyDirectorPickPatch()
+        {
+            TryInstallLevelGeneratorBuildPatch();
+
+            if (_enemyDirectorPickPatchInstalled || _harmony == null) return;
+
+            Type directorType = FindLoadedType("EnemyDirector");
+            if (directorType == null) return;
+
+            MethodInfo postfix = typeof(Plugin).GetMethod("EnemyDirectorPickEnemiesPrefix", BindingFlags.NonPublic | BindingFlags.Static);
+            if (postfix == null) return;
+
+            MethodInfo[] methods = directorType.GetMethods(InstanceFlags);
+            int patched = 0;
+            for (int i = 0; i < methods.Length; i++)
+            {
+                MethodInfo method = methods[i];
+                // Static, abstract and open generic methods are skipped. The hook is applied as a
+                // prefix that receives __instance, so it needs an instance method with a body.
+                if (method == null || method.IsStatic || method.IsAbstract || method.ContainsGenericParameters) continue;
+                if (!string.Equals(method.Name, "PickEnemies", StringComparison.Ordinal)) continue;
+
+                try
+                {
+                    // Applied as a Harmony prefix, so registration and pool cleanup run before the
+                    // director picks its enemies.
+                    _harmony.Patch(method, prefix: new HarmonyMethod(postfix));
+                    patched++;
+                }
+                catch (Exception exception)
+                {
+                    Logger.LogWarning("Could not patch EnemyDirector.PickEnemies overload " + method + ": " + Unwrap(exception));
+                }
+            }
+
+            if (patched > 0)
+            {
+                _enemyDirectorPickPatchInstalled = true;
+                Logger.LogInfo("[RandomSpawn] Installed pre-selection hook on " + patched + " EnemyDirector.PickEnemies method(s).");
+            }
+        }
+
+        private void TryInstallLevelGeneratorBuildPatch()
+        {
+            if (_levelGeneratorBuildPatchInstalled || _harmony == null) return;
+
+            Type levelGeneratorType = FindLoadedType("LevelGenerator");
+            if (levelGeneratorType == null) return;
+
+            MethodInfo postfix = AccessTools.Method(typeof(Plugin), nameof(LevelGeneratorBuildNavMeshPostfix));
+            MethodInfo[] methods = levelGeneratorType.GetMethods(InstanceFlags);
+            int patched = 0;
+            for (int i = 0; i < methods.Length; i++)
+            {
+                MethodInfo method = methods[i];
+                if (method == null || method.IsAbstract || method.ContainsGenericParameters || !string.Equals(method.Name, "BuildNavMesh", StringComparison.Ordinal)) continue;
+                try
+                {
+                    _harmony.Patch(method, postfix: new HarmonyMethod(postfix));
+                    patched++;
+                }
+                catch (Exception exception)
+                {
+                    Logger.LogWarning("[RandomSpawn] Could not hook LevelGenerator.BuildNavMesh: " + Unwrap(exception));
+                }
+            }
+            if (patched > 0)
+            {
+                _levelGeneratorBuildPatchInstalled = true;
+                Logger.LogInfo("[RandomSpawn] LevelGenerator.BuildNavMesh hook installed. Each generated map resets the one-mob guarantee timer.");
+            }
+        }
+
+        private static void LevelGeneratorBuildNavMeshPostfix(object __instance)
+        {
+            Plugin plugin = _randomSpawnPlugin;
+            if (plugin != null) plugin.NotifyGuaranteedSpawnNewMap(__instance);
+        }
+
+        private void NotifyGuaranteedSpawnNewMap(object levelGenerator)
+        {
+            // Map builds within 8 s of the last accepted one are ignored, so several BuildNavMesh
+            // overloads or repeated builds for one map count once. For example, a build at t=100
+            // sets the spawn due at t=110, and a second build at t=105 changes nothing.
+            if (Time.unscaledTime - _lastMapBuildNotification < 8f) return;
+            _lastMapBuildNotification = Time.unscaledTime;
+            _mapGenerationSequence++;
+            // Clearing the key makes the next tick see a changed context and reschedule. The
+            // bumped _mapGenerationSequence also makes that key differ from the previous map's,
+            // even in the same scene.
+            _autoSpawnContextKey = null;
+            _autoSpawnCompletedContextKey = null;
+            _autoSpawnDueTime = Time.unscaledTime + 10f;
+            _autoSpawnRetryTime = _autoSpawnDueTime;
+            // Keep the 0.5 s cadence, but do no real work before the 10 s delay.
+            _nextGuaranteedSpawnTick = Time.unscaledTime;
+            _autoSpawnContextStartedAt = Time.unscaledTime;
+            _autoSpawnFailures = 0;
+            _autoSpawnWaitingLogged = false;
+            _autoSpawnSuccessLogged = false;
+            UnityEngine.Object generatorObject = levelGenerator as UnityEngine.Object;
+            Logger.LogInfo("[RandomSpawn] New LevelGenerator map build detected (" + (generatorObject != null ? generatorObject.GetInstanceID().ToString() : "instance unavailable") + "). Guaranteed random spawn will start after map generation settles.");
+        }
+
+        private void TickGuaranteedRandomSpawn()
+        {
+            // Only the host or a single player schedules spawns, and the scheduler's real work
+            // runs at most every 0.5 s.
+            if (!IsHostOrSinglePlayer()) return;
+            if (Time.unscaledTime < _nextGuaranteedSpawnTick) return;
+            _nextGuaranteedSpawnTick = Time.unscaledTime + 0.5f;
+
+            Component playerAvatar = GetLocalPlayerAvatar();
+            Type directorType = FindLoadedType("EnemyDirector");
+            object director = directorType != null ? GetStaticMember(directorType, "instance") : null;
+            if (playerAvatar == null || director == null)
+            {
+                if (_autoSpawnContextKey != null)
+                {
+                    // The first tick without a player or director only starts the 12 s grace
+                    // timer. The later ticks inside that window fall through to the plain return
+                    // below.
+                    if (_autoSpawnNoPlayerSince < 0f) { _autoSpawnNoPlayerSince = Time.unscaledTime; return; }
+                    // After 12 s without a player or director, the level is forgotten so the next
+                    // one is scheduled from scratch. A short gap keeps the current schedule.
+                    if (Time.unscaledTime - _autoSpawnNoPlayerSince > 12f) { _autoSpawnContextKey = null; _autoSpawnCompletedContextKey = null; _autoSpawnNoPlayerSince = -1f; }
+                }
+                return;
+            }
+
+            _autoSpawnNoPlayerSince = -1f;
+
+            // The key combines scene, generator, director, map sequence and run marker. A spawn
+            // therefore happens at most once per distinct key, and any change to one part
+            // schedules a fresh spawn.
+            string contextKey = GetGuaranteedSpawnContextKey(director);
+            if (string.IsNullOrEmpty(contextKey)) return;
+            if (!string.Equals(contextKey, _autoSpawnContextKey, StringComparison.Ordinal))
+            {
+                _autoSpawnContextKey = contextKey;
+                _autoSpawnDueTime = Time.unscaledTime + 10f;
+                _autoSpawnRetryTime = _autoSpawnDueTime;
+                _autoSpawnContextStartedAt = Time.unscaledTime;
+                _autoSpawnFailures = 0;
+                _autoSpawnWaitingLogged = false;
+                _autoSpawnSuccessLogged = false;
+                Logger.LogInfo("[RandomSpawn] Level detected. One random mod mob is scheduled in 10 seconds. Spawn placement now uses the game's baked NavMesh and accepts only complete-path, clear-space positions 18m+ from players (12m compact-map fallback). If no valid point exists, the attempt is delayed rather than using an arbitrary floor collider.");
+            }
+
+            // Once a spawn succeeded for this key, nothing more happens until the key changes.
+            if (string.Equals(_autoSpawnCompletedContextKey, contextKey, StringComparison.Ordinal)) return;
+            // Both gates apply. The due time holds the first 10 s after a level appears, and the
+            // retry time spaces out the later attempts.
+            if (Time.unscaledTime < _autoSpawnDueTime || Time.unscaledTime < _autoSpawnRetryTime) return;
+
+            List<GuaranteedMobKind> choices = GetReadyGuaranteedMobChoices();
+            // The waiting message is logged once per level, and checks repeat every 2 s until a
+            // kind is ready.
+            if (choices.Count == 0)
+            {
+                if (!_autoSpawnWaitingLogged) { Logger.LogWarning("[RandomSpawn] Waiting for a mod mob to finish registering; the one guaranteed spawn remains pending."); _autoSpawnWaitingLogged = true; }
+                _autoSpawnRetryTime = Time.unscaledTime + 2f;
+                return;
+            }
+
+            // Kinds are drawn at random without replacement, so each ready kind is tried at most
+            // once per attempt. The position search is repeated for every candidate.
+            while (choices.Count > 0)
+            {
+                int index = UnityEngine.Random.Range(0, choices.Count);
+                GuaranteedMobKind selected = choices[index];
+                choices.RemoveAt(index);
+
+                Vector3 safePosition;
+                string locationSummary;
+                List<Transform> activePlayers = GetActiveAutoSpawnPlayers(playerAvatar);
+                if (!TryFindSafeRemoteGroundPosition(activePlayers, out safePosition, out locationSummary))
+                {
+                    Logger.LogWarning("[RandomSpawn] Could not find a clear floor point away from all players: " + locationSummary);
+                    continue;
+                }
+
+                Vector3 spawnPosition = safePosition;
+                string positionNote = string.Empty;
+                // Oogly also needs a ceiling anchor. If this candidate has none, the loop moves on
+                // to another kind instead of failing the attempt.
+                if (selected == GuaranteedMobKind.Oogly && !TryResolveOoglyAutoSpawnPosition(safePosition, out spawnPosition, out positionNote))
+                {
+                    Logger.LogInfo("[RandomSpawn] Oogly was selected but this candidate has no clear ceiling anchor; trying another random mob. " + positionNote);
+                    continue;
+                }
+
+                Vector3 lookDirection = playerAvatar.transform.position - spawnPosition;
+                lookDirection.y = 0f;
+                // Horizontal offsets under 0.1 m (squared 0.01) would give LookRotation a
+                // near-zero vector, so the spawn then faces world forward.
+                if (lookDirection.sqrMagnitude < 0.01f) lookDirection = Vector3.forward;
+                Quaternion rotation = Quaternion.LookRotation(lookDirection.normalized, Vector3.up);
+
+                // The level counts as served only when the spawn call reports success.
+                if (TrySpawnGuaranteedMob(selected, spawnPosition, rotation))
+                {
+                    _autoSpawnCompletedContextKey = contextKey;
+                    _autoSpawnSuccessLogged = true;
+                    string label = GetGuaranteedMobLabel(selected);
+                    Logger.LogInfo("[RandomSpawn] GUARANTEED SPAWN SUCCESS: " + label + " at " + spawnPosition.ToString("F2") + ". " + locationSummary + (string.IsNullOrEmpty(positionNote) ? string.Empty : " " + positionNote));
+                    return;
+                }
+            }
+
+            // Reached only when every candidate failed. The failure count keeps growing across
+            // retries and nothing here stops the retries.
+            _autoSpawnFailures++;
+            _autoSpawnRetryTime = Time.unscaledTime + 5f;
+            Logger.LogWarning("[RandomSpawn] No candidate could be spawned on this attempt (" + _autoSpawnFailures + "). Will retry in 5 seconds; no spawn is counted until REPOLib returns a spawned enemy.");
+        }
+
+        private string GetGuaranteedSpawnContextKey(object director)
+        {
+            try
+            {
+                UnityEngine.SceneManagement.Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+                Type generatorType = FindLoadedType("LevelGenerator");
+                object generator = generatorType != null ? GetStaticMember(generatorType, "instance") : null;
+                if (generator == null && generatorType != null) generator = FindObjectOfType(generatorType);
+                UnityEngine.Object generatorObject = generator as UnityEngine.Object;
+                UnityEngine.Object directorObject = director as UnityEngine.Object;
+                int generatorId = generatorObject != null ? generatorObject.GetInstanceID() : 0;
+                // A director that is not a Unity object falls back to its hash code. A missing
+                // generator gives id 0.
+                int directorId = directorObject != null ? directorObject.GetInstanceID() : director.GetHashCode();
+                // Returns null when the scene is invalid, or when there is neither a generator nor
+                // a Unity-object director. The tick then waits for the next 0.5 s check.
+                if (!scene.IsValid() || (generatorId == 0 && directorObject == null)) return null;
+                string runMarker = GetRunLevelMarker();
+                return scene.handle + "|" + scene.name + "|" + generatorId + "|" + directorId + "|gen=" + _mapGenerationSequence + "|" + runMarker;
+            }
+            catch (Exception exception) { Logger.LogWarning("[RandomSpawn] Could not identify the loaded level yet: " + Unwrap(exception)); return null; }
+        }
+
+        /// <summary>
+        /// Returns the first string, int, long or byte value found, trying the types and then the
+        /// fields in the listed order. A null value never matches. An empty result leaves the key
+        /// to its other parts.
+        /// </summary>
+        private string GetRunLevelMarker()
+        {
+            string[] targetTypes = new[] { "RunManager", "GameManager" };
+            string[] fields = new[] { "level", "currentLevel", "levelNumber", "levelCount", "runLevel", "mapName" };
+            for (int t = 0; t < targetTypes.Length; t++)
+            {
+                Type targetType = FindLoadedType(targetTypes[t]);
+                if (targetType == null) continue;
+                object instance = GetStaticMember(targetType, "instance");
+                if (instance == null) continue;
+                for (int f = 0; f < fields.Length; f++)
+                {
+                    object value = ReadMemberValue(instance, fields[f]);
+                    if (value is string || value is int || value is long || value is byte) return targetTypes[t] + ":" + fields[f] + "=" + value;
+                }
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// A field takes precedence over a property of the same name. Only a property getter's
+        /// exceptions are caught, giving null, and indexed properties are ignored.
+        /// </summary>
+        private static object ReadMemberValue(object instance, string memberName)
+        {
+            if (instance == null) return null;
+            Type type = instance.GetType();
+            FieldInfo field = type.GetField(memberName, InstanceFlags);
+            if (field != null) return field.GetValue(instance);
+            PropertyInfo property = type.GetProperty(memberName, InstanceFlags);
+            if (property != null && property.GetIndexParameters().Length == 0)
+            {
+                try { return property.GetValue(instance, null); } catch { return null; }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A kind is ready only when it is registered, its setup exists and its spawn method was
+        /// resolved. CleanupOoglyClone nulls the Oogly method, which drops Oogly from the choices.
+        /// </summary>
+        private List<GuaranteedMobKind> GetReadyGuaranteedMobChoices()
+        {
+            List<GuaranteedMobKind> choices = new List<GuaranteedMobKind>();
+            if (_registered && _cloneSetup != null && _spawnEnemyMethod != null) choices.Add(GuaranteedMobKind.Creeper);
+            if (_huntsmanRegistered && _huntsmanSetup != null && _huntsmanSpawnEnemyMethod != null) choices.Add(GuaranteedMobKind.Huntsman);
+            if (_ooglyRegistered && _ooglyCloneSetup != null && _ooglySpawnEnemyMethod != null) choices.Add(GuaranteedMobKind.Oogly);
+            if (_witchRegistered && _witchSetup != null && _witchSpawnEnemyMethod != null) choices.Add(GuaranteedMobKind.Witch);
+            return choices;
+        }
+
+        /// <summary>
+        /// The default branch covers the Witch and any other value.
+        /// </summary>
+        private static string GetGuaranteedMobLabel(GuaranteedMobKind kind)
+        {
+            switch (kind)
+            {
+                case GuaranteedMobKind.Creeper: return "CREEPER RUNNER";
+                case GuaranteedMobKind.Huntsman: return "SKELETON / HUNTSMAN";
+                case GuaranteedMobKind.Oogly: return "ENDER DRAGON";
+                default: return "MINECRAFT WITCH";
+            }
+        }
+
+        /// <summary>
+        /// Oogly and Witch count as spawned only when the returned collection has at least one
+        /// entry. Any exception, including one wrapped by Invoke, is logged and gives false.
+        /// </summary>
+        private bool TrySpawnGuaranteedMob(GuaranteedMobKind kind, Vector3 position, Quaternion rotation)
+        {
+            try
+            {
+                switch (kind)
+                {
+                    case GuaranteedMobKind.Creeper: return SpawnRegisteredClone(position, rotation, "guaranteed random level spawn");
+                    case GuaranteedMobKind.Huntsman: return SpawnRegisteredEnemy(_huntsmanSetup, _huntsmanSpawnEnemyMethod, "HUNTSMAN CLONE", position, rotation, "guaranteed random level spawn", false);
+                    case GuaranteedMobKind.Oogly: return GetCollectionCount(_ooglySpawnEnemyMethod.Invoke(null, new object[] { _ooglyCloneSetup, position, rotation, false })) > 0;
+                    case GuaranteedMobKind.Witch: return GetCollectionCount(_witchSpawnEnemyMethod.Invoke(null, new object[] { _witchSetup, position, rotation, false })) > 0;
+                    default: return false;
+                }
+            }
+            catch (Exception exception) { Logger.LogWarning("[RandomSpawn] " + GetGuaranteedMobLabel(kind) + " spawn attempt failed: " + Unwrap(exception)); }
+            return false;
+        }
+
+        /// <summary>
+        /// Only active avatars are listed, each once. The local avatar passed in is added if it is
+        /// not already listed.
+        /// </summary>
+        private List<Transform> GetActiveAutoSpawnPlayers(Component fallbackPlayer)
+        {
+            List<Transform> players = new List<Transform>();
+            Type playerAvatarType = FindLoadedType("PlayerAvatar");
+            if (playerAvatarType != null)
+            {
+                UnityEngine.Object[] avatars = FindObjectsOfType(playerAvatarType);
+                for (int i = 0; i < avatars.Length; i++)
+                {
+                    Component avatar = avatars[i] as Component;
+                    if (avatar == null || !avatar.gameObject.activeInHierarchy) continue;
+                    if (!players.Contains(avatar.transform)) players.Add(avatar.transform);
+                }
+            }
+            if (fallbackPlayer != null && !players.Contains(fallbackPlayer.transform)) players.Add(fallbackPlayer.transform);
+            return players;
+        }
+    }
+}
