@@ -664,5 +664,47 @@ namespace FanRunnerTestClone
             if (fallbackPlayer != null && !players.Contains(fallbackPlayer.transform)) players.Add(fallbackPlayer.transform);
             return players;
         }
+
+        private bool TryFindSafeRemoteGroundPosition(List<Transform> players, out Vector3 position, out string summary)
+        {
+            position = Vector3.zero;
+            summary = "not available yet";
+            return false;
+        }
+
+        private bool TryResolveOoglyAutoSpawnPosition(Vector3 groundPosition, out Vector3 spawnPosition, out string note)
+        {
+            spawnPosition = groundPosition;
+            note = string.Empty;
+            return false;
+        }
+
+        private void TryPreloadWitchVisualAssets()
+        {
+        }
+
+        private void TryFindWitchSetup()
+        {
+        }
+
+        private void TryInstallWitchPatches()
+        {
+        }
+
+        private void SpawnWitch()
+        {
+        }
+
+        private enum GuaranteedMobKind { Creeper, Huntsman, Oogly, Witch }
+
+        /// <summary>
+        /// A mod setup kept out of the native pools, with the vanilla setup it was copied from.
+        /// </summary>
+        private sealed class RandomEnemySetupPair
+        {
+            public UnityEngine.Object Original;
+            public UnityEngine.Object Clone;
+            public string Label;
+        }
     }
 }

@@ -3,6 +3,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -20,6 +21,8 @@ namespace FanRunnerTestClone
         private const string ClonePrefabName = "Fan_CreeperRunner";
         private const string CloneSetupName = "Enemy - Creeper Runner";
         private const string CloneDisplayName = "CREEPER RUNNER";
+        private const BindingFlags InstanceFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private const BindingFlags StaticFlags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         private object _cloneSetup;
         private MethodInfo _spawnEnemyMethod;
@@ -79,6 +82,7 @@ namespace FanRunnerTestClone
         private bool _ooglyBuildFailedPermanently;
         private bool _ooglyCapturePatchInstalled;
         private float _nextOoglySpawnAllowed;
+        private readonly Collider[] _ooglySpawnOverlapBuffer = new Collider[32];
 
         private static Plugin _randomSpawnPlugin;
         private bool _enemyDirectorPickPatchInstalled;
@@ -94,6 +98,9 @@ namespace FanRunnerTestClone
         private int _autoSpawnFailures;
         private bool _autoSpawnWaitingLogged;
         private bool _autoSpawnSuccessLogged;
+        private readonly List<RandomEnemySetupPair> _randomEnemySetupRegistrations = new List<RandomEnemySetupPair>();
+        private float _lastMapBuildNotification = -1000f;
+        private float _autoSpawnNoPlayerSince = -1f;
 
         private static Type _spawnNavMeshType;
         private static Type _spawnNavMeshHitType;
@@ -113,6 +120,7 @@ namespace FanRunnerTestClone
         private bool _witchProjectileVisualPatchInstalled;
         private bool _witchVisualPreloadAttempted;
         private bool _witchVisualPreloaded;
+        private readonly List<string> _witchOriginalDifficultyPools = new List<string>();
 
         /// <summary>
         /// Binds config and runs one-time migrations, then installs drop integrations and audio

@@ -1,0 +1,175 @@
+// The start: does the part of BepInEx and the game for the plug-in, and no more. It sets the config folder,
+// loads the plug-in assemblies (REPOLib first, the witch mod when present, then the plug-in), adds each
+// [BepInPlugin] class to a manager GameObject, runs the engine loop at 60 frames per second of game time,
+// and carries out one command a line.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using Photon.Pun;
+using UnityEngine;
+
+namespace FanRunnerHost
+{
+    public sealed class GameHost
+    {
+        /// The plug-in assemblies, in the order BepInEx loads them (hard dependencies first).
+        public static readonly string[] PluginAssemblies = { "REPOLib", "SampleWitchMod", "FanRunnerTestClone" };
+
+        private readonly string _pluginDirectory;
+        private readonly HashSet<string> _without;
+        private GameObject _manager;
+
+        /// <param name="without">Plug-in GUIDs or assembly names to leave out, as if not installed.</param>
+        public GameHost(string pluginDirectory, IEnumerable<string> without)
+        {
+            _pluginDirectory = pluginDirectory;
+            _without = new HashSet<string>(without ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+        }
+
+        public void Start()
+        {
+            Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            GameWorld.EnsureAssets();
+            _manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(_manager);
+            foreach (string name in PluginAssemblies)
+            {
+                string path = Path.Combine(_pluginDirectory, name + ".dll");
+                if (_without.Contains(name) || !File.Exists(path)) continue;
+                Assembly assembly = Assembly.LoadFrom(path);
+                foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
+                {
+                    BepInPlugin info = type.GetCustomAttribute<BepInPlugin>();
+                    if (info == null || _without.Contains(info.GUID)) continue;
+                    Console.WriteLine("[Info   :   BepInEx] Loading [" + info.Name + " " + info.Version + "]");
+                    _manager.AddComponent(type);
+                }
+            }
+            EngineLoop.RunFrame();
+        }
+
+        public void RunSeconds(float seconds)
+        {
+            int frames = Mathf.Max(1, Mathf.RoundToInt(seconds / EngineLoop.FrameSeconds));
+            for (int i = 0; i < frames; i++) EngineLoop.RunFrame();
+        }
+
+        /// Carries out one command line; false after quit.
+        public bool Execute(string line)
+        {
+            string[] words = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) return true;
+            Console.WriteLine("> " + line.Trim());
+            string rest = line.Trim().Substring(words[0].Length).Trim();
+            switch (words[0].ToLowerInvariant())
+            {
+                case "wait": RunSeconds(Number(words, 1)); break;
+                case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), words[1], true)); EngineLoop.RunFrame(); break;
+                case "click": GUI.Click(rest); EngineLoop.RunFrame(); break;
+                case "screen": PrintScreen(); break;
+                case "level": GameWorld.LoadLevel(rest.Equals("compact", StringComparison.OrdinalIgnoreCase), words.Length > 2 ? (int)Number(words, 2) : 1); EngineLoop.RunFrame(); break;
+                case "player": MovePlayer(new Vector3(Number(words, 1), Number(words, 2), Number(words, 3)), words.Length > 4 ? Number(words, 4) : (float?)null); break;
+                case "spawn": Spawn(words[1], new Vector3(Number(words, 2), Number(words, 3), Number(words, 4))); break;
+                case "hurt": WithEnemy(words[1], e => e.Enemy.Health.Hurt((int)Number(words, 2), (e.Enemy.transform.position - LocalPlayerPosition()).normalized)); break;
+                case "stun": WithEnemy(words[1], e => e.Enemy.Stun(Number(words, 2))); break;
+                case "enemies": PrintEnemies(); break;
+                case "players": PrintPlayers(); break;
+                case "valuables": PrintValuables(); break;
+                case "client": PhotonNetwork.SetClient(true); Console.WriteLine("Session: non-host client."); break;
+                case "host": PhotonNetwork.SetClient(false); Console.WriteLine("Session: host."); break;
+                case "quit": Quit(); return false;
+                default: Console.WriteLine("Unknown command: " + words[0]); break;
+            }
+            return true;
+        }
+
+        public void Quit()
+        {
+            EngineLoop.Shutdown();
+            Console.WriteLine("Game closed.");
+        }
+
+        private static float Number(string[] words, int index)
+            => float.Parse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture);
+
+        private static Vector3 LocalPlayerPosition() => PlayerAvatar.instance != null ? PlayerAvatar.instance.transform.position : Vector3.zero;
+
+        private static void MovePlayer(Vector3 position, float? yaw)
+        {
+            if (PlayerAvatar.instance == null) { Console.WriteLine("No local player."); return; }
+            PlayerAvatar.instance.transform.position = position;
+            if (yaw.HasValue) PlayerAvatar.instance.transform.rotation = Quaternion.Euler(0f, yaw.Value, 0f);
+            EngineLoop.RunFrame();
+        }
+
+        private static void Spawn(string name, Vector3 position)
+        {
+            EnemySetup setup = GameWorld.VanillaSetups.FirstOrDefault(s => s.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (setup == null) { Console.WriteLine("No vanilla enemy setup matches " + name + "."); return; }
+            List<EnemyParent> spawned = REPOLib.Modules.Enemies.SpawnEnemy(setup, position, Quaternion.identity, false);
+            Console.WriteLine("Spawned " + spawned.Count + " x " + setup.name + ".");
+            EngineLoop.RunFrame();
+        }
+
+        private static IEnumerable<EnemyParent> LiveEnemies()
+            => UnityEngine.Object.FindObjectsOfType<EnemyParent>();
+
+        private static void WithEnemy(string name, Action<EnemyParent> action)
+        {
+            EnemyParent target = LiveEnemies()
+                .Where(e => e.enemyName.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 || e.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
+                .OrderBy(e => Vector3.Distance(e.Enemy.transform.position, LocalPlayerPosition())).FirstOrDefault();
+            if (target == null) { Console.WriteLine("No enemy matches " + name + "."); return; }
+            action(target);
+            EngineLoop.RunFrame();
+        }
+
+        private static string Drawn(GameObject root)
+        {
+            var names = root.GetComponentsInChildren<Renderer>().Where(r => r.enabled).Select(r => r.gameObject.name).ToList();
+            return names.Count == 0 ? "nothing" : string.Join(", ", names);
+        }
+
+        private static void PrintScreen()
+        {
+            Console.WriteLine("Screen (" + GUI.LastFrame.Count + " elements; cursor " + Cursor.lockState + (Cursor.visible ? ", visible" : ", hidden") + "):");
+            foreach (GuiElement element in GUI.LastFrame) Console.WriteLine("  " + element);
+            Console.WriteLine("Mission: " + (MissionUI.instance != null ? MissionUI.instance.LastText : ""));
+        }
+
+        private static void PrintEnemies()
+        {
+            var enemies = LiveEnemies().ToList();
+            Console.WriteLine("Enemies: " + enemies.Count);
+            foreach (EnemyParent e in enemies)
+            {
+                Enemy enemy = e.Enemy;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} [{1}] at {2} facing {3:0} state {4}/{5} health {6}{7} drawn: {8}",
+                    e.enemyName, e.name, enemy.transform.position.ToString("F2"), enemy.transform.eulerAngles.y, enemy.Brain?.StateName, enemy.CurrentState,
+                    enemy.Health.healthCurrent, e.Spawned ? "" : " (despawned)", Drawn(e.gameObject)));
+            }
+        }
+
+        private static void PrintPlayers()
+        {
+            var players = GameDirector.instance != null ? GameDirector.instance.PlayerList : new List<PlayerAvatar>();
+            Console.WriteLine("Players: " + players.Count);
+            foreach (PlayerAvatar p in players.Where(p => p != null))
+                Console.WriteLine("  " + p.playerName + " at " + p.transform.position.ToString("F2") + " health " + p.playerHealth.health
+                    + (p.playerHealth.dead ? " dead" : "") + (p.tumble.isTumbling ? " tumbling" : ""));
+        }
+
+        private static void PrintValuables()
+        {
+            var valuables = UnityEngine.Object.FindObjectsOfType<ValuableObject>();
+            Console.WriteLine("Valuables: " + valuables.Length);
+            foreach (ValuableObject v in valuables)
+                Console.WriteLine("  " + v.name + " at " + v.transform.position.ToString("F2") + " drawn: " + Drawn(v.gameObject));
+        }
+    }
+}

@@ -1,0 +1,63 @@
+// Stand-in for the mod com.sample.witch, written for this project: like a mod that adds an enemy, it builds a
+// witch prefab (EnemyParent, Enemy, EnemyHealth, its own EnemyWitch behaviour with a Start, renderers, a
+// PhotonView), registers its EnemySetup with REPOLib and puts it into each level's difficulty pools.
+using BepInEx;
+using UnityEngine;
+
+namespace SampleWitch
+{
+    [BepInPlugin("com.sample.witch", "Sample Witch", "1.0.0")]
+    [BepInDependency("REPOLib")]
+    public class WitchPlugin : BaseUnityPlugin
+    {
+        public static EnemySetup WitchSetup;
+
+        private void Awake()
+        {
+            if (WitchSetup == null)
+            {
+                GameObject prefab = EnemyPrefabs.Build<EnemyWitch>("Enemy - Witch", "Witch", 1.9f, new Color(0.35f, 0.1f, 0.45f), 120, 25);
+                WitchSetup = EnemyPrefabs.Setup("Enemy - Witch", prefab);
+                Object.DontDestroyOnLoad(prefab);
+                REPOLib.Modules.Enemies.RegisterEnemy(WitchSetup);
+            }
+            GameWorld.LevelLoading += director =>
+            {
+                director.enemiesDifficulty2.Add(WitchSetup);
+                director.enemiesDifficulty3.Add(WitchSetup);
+            };
+            Logger.LogInfo("Witch enemy registered.");
+        }
+    }
+
+    /// The witch: once started it walks a slow circle around where it spawned.
+    public class EnemyWitch : MonoBehaviour, IEnemyBrain
+    {
+        public Enemy enemy;
+        public float walkSpeed = 1.2f;
+        public bool started;
+        private Vector3 _center;
+        private float _angle;
+
+        public string StateName => started ? "Walk" : "Spawn";
+        void IEnemyBrain.Spawned() { _center = transform.position + transform.right * 2f; _angle = Mathf.PI; }
+        void IEnemyBrain.Died() { }
+        void IEnemyBrain.Seen(PlayerAvatar player) { }
+
+        private void Start()
+        {
+            enemy = GetComponent<Enemy>();
+            started = true;
+        }
+
+        private void Update()
+        {
+            if (enemy == null || enemy.Health.dead || !enemy.EnemyParent.Spawned) return;
+            Vector3 before = transform.position;
+            _angle += walkSpeed / 2f * Time.deltaTime;
+            transform.position = _center + new Vector3(Mathf.Cos(_angle), 0f, Mathf.Sin(_angle)) * 2f;
+            Vector3 step = transform.position - before;
+            if (step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
+        }
+    }
+}
