@@ -72,7 +72,8 @@ namespace FanRunnerHost
                 case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), words[1], true)); EngineLoop.RunFrame(); break;
                 case "click": GUI.Click(rest); EngineLoop.RunFrame(); break;
                 case "screen": PrintScreen(); break;
-                case "level": GameWorld.LoadLevel(rest.Equals("compact", StringComparison.OrdinalIgnoreCase), words.Length > 2 ? (int)Number(words, 2) : 1); EngineLoop.RunFrame(); break;
+                case "level": LoadLevel(words); break;
+                case "pools": PrintPools(); break;
                 case "player": MovePlayer(new Vector3(Number(words, 1), Number(words, 2), Number(words, 3)), words.Length > 4 ? Number(words, 4) : (float?)null); break;
                 case "spawn": Spawn(words[1], new Vector3(Number(words, 2), Number(words, 3), Number(words, 4))); break;
                 case "hurt": WithEnemy(words[1], e => e.Enemy.Health.Hurt((int)Number(words, 2), (e.Enemy.transform.position - LocalPlayerPosition()).normalized)); break;
@@ -92,6 +93,14 @@ namespace FanRunnerHost
         {
             EngineLoop.Shutdown();
             Console.WriteLine("Game closed.");
+        }
+
+        private static void LoadLevel(string[] words)
+        {
+            bool compact = words.Skip(1).Any(w => w.Equals("compact", StringComparison.OrdinalIgnoreCase));
+            string count = words.Skip(1).FirstOrDefault(w => int.TryParse(w, out _));
+            GameWorld.LoadLevel(compact, count != null ? int.Parse(count, CultureInfo.InvariantCulture) : 1);
+            EngineLoop.RunFrame();
         }
 
         private static float Number(string[] words, int index)
@@ -149,10 +158,21 @@ namespace FanRunnerHost
             foreach (EnemyParent e in enemies)
             {
                 Enemy enemy = e.Enemy;
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} [{1}] at {2} facing {3:0} state {4}/{5} health {6}{7} drawn: {8}",
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} [{1}] at {2} facing {3:0} state {4}/{5} health {6}{7} vision [{8}] drawn: {9}",
                     e.enemyName, e.name, enemy.transform.position.ToString("F2"), enemy.transform.eulerAngles.y, enemy.Brain?.StateName, enemy.CurrentState,
-                    enemy.Health.healthCurrent, e.Spawned ? "" : " (despawned)", Drawn(e.gameObject)));
+                    enemy.Health.healthCurrent, e.Spawned ? "" : " (despawned)", string.Join(" ", enemy.Vision.VisionTriggered.Keys), Drawn(e.gameObject)));
             }
+        }
+
+        private static void PrintPools()
+        {
+            EnemyDirector director = EnemyDirector.instance;
+            if (director == null) { Console.WriteLine("No level."); return; }
+            Console.WriteLine("enemiesDifficulty1: " + string.Join(", ", director.enemiesDifficulty1.Select(s => s.name)));
+            Console.WriteLine("enemiesDifficulty2: " + string.Join(", ", director.enemiesDifficulty2.Select(s => s.name)));
+            Console.WriteLine("enemiesDifficulty3: " + string.Join(", ", director.enemiesDifficulty3.Select(s => s.name)));
+            Console.WriteLine("picked: " + string.Join(", ", director.enemyList.Select(s => s.name)));
+            Console.WriteLine("REPOLib AllEnemies: " + string.Join(", ", REPOLib.Modules.Enemies.AllEnemies.Select(s => s.name)));
         }
 
         private static void PrintPlayers()

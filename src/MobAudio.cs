@@ -456,6 +456,7 @@ namespace FanRunnerTestClone
 
     internal sealed class MobSpawnAnnouncement : MonoBehaviour
     {
+        [SerializeField]
         private string _mobLabel;
         private Coroutine _pendingNotice;
 

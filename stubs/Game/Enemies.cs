@@ -43,6 +43,7 @@ public class EnemyParent : MonoBehaviour
     public float DespawnedTimer;
     public bool Spawned;
     public Vector3 SpawnPosition;
+    public bool StartDespawned;
     private float _timerPausedUntil;
     public const float SpawnedSeconds = 300f;
     public const float RespawnSeconds = 12f;
@@ -86,10 +87,19 @@ public class EnemyParent : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnValuable() => Enemy.Health.SpawnValuable();
 
+    private bool _setupDone;
+
     private void Update()
     {
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-        if (Spawned)
+        // A placed enemy spawns on its first frame, once all its components have started (or waits despawned).
+        if (!_setupDone)
+        {
+            _setupDone = true;
+            if (StartDespawned) DespawnedTimer = RespawnSeconds;
+            else Spawn(SpawnPosition);
+        }
+        else if (Spawned)
         {
             if (Time.time >= _timerPausedUntil) SpawnedTimer -= Time.deltaTime;
             if (SpawnedTimer <= 0f) Despawn();
@@ -128,7 +138,7 @@ public class Enemy : MonoBehaviour
 
     private void Update()
     {
-        if (CurrentState == EnemyState.Stunned && !IsStunned()) CurrentState = EnemyState.Roaming;
+        if ((CurrentState == EnemyState.Stunned && !IsStunned()) || CurrentState == EnemyState.Spawn) CurrentState = EnemyState.Roaming;
     }
 }
 
@@ -219,6 +229,7 @@ public class EnemyVision : MonoBehaviour
     public Enemy enemy;
     public float VisionDistance = 15f;
     private readonly HashSet<int> _inSight = new HashSet<int>();
+    private float _nextRetrigger;
 
     public void PlayerAdded(int photonID)
     {
@@ -241,7 +252,13 @@ public class EnemyVision : MonoBehaviour
                 enemy.Brain?.Seen(player);
             }
             else if (!sees && _inSight.Remove(id)) VisionTriggered[id] = false;
+            else if (sees && Time.time >= _nextRetrigger)
+            {
+                onVisionTriggeredPlayer = player;
+                enemy.Brain?.Seen(player);
+            }
         }
+        if (Time.time >= _nextRetrigger) _nextRetrigger = Time.time + 1f;
     }
 
     /// In range, and no solid collider (other than this enemy's or the player's) between eyes and chest.
@@ -255,7 +272,6 @@ public class EnemyVision : MonoBehaviour
         if (distance < 0.01f) return true;
         foreach (RaycastHit hit in Physics.RaycastAll(eye, delta / distance, distance, ~0, QueryTriggerInteraction.Ignore))
         {
-            if (hit.distance <= 0f) continue;
             if (hit.collider.transform.IsChildOf(enemy.EnemyParent.transform) || hit.collider.transform.IsChildOf(player.transform)) continue;
             return false;
         }
@@ -359,7 +375,7 @@ public class ParticleScriptExplosion : MonoBehaviour
     }
 }
 
-/// Builds the game's enemy prefabs: root (EnemyParent, PhotonView) / Enable / Controller (Enemy, the brain,
+/// Builds the game's enemy prefabs: root (EnemyParent) / Enable / Controller (PhotonView, Enemy, the brain,
 /// EnemyHealth, EnemyVision, EnemyStateInvestigate, agent) with Visuals, Feet and Hurt Collider under it, and
 /// a Rigidbody child. Prefabs are inactive.
 public static class EnemyPrefabs
@@ -379,11 +395,11 @@ public static class EnemyPrefabs
         EnemyParent parent = root.AddComponent<EnemyParent>();
         parent.enemyName = displayName;
         parent.enemyNameLocalized = displayName;
-        PhotonView view = root.AddComponent<PhotonView>();
 
         GameObject enable = Child(root, "Enable");
         parent.EnableObject = enable;
         GameObject controller = Child(enable, "Controller");
+        PhotonView view = controller.AddComponent<PhotonView>();
         Enemy enemy = controller.AddComponent<Enemy>();
         parent.Enemy = enemy;
         enemy.EnemyParent = parent;

@@ -29,7 +29,7 @@ public class EnemyHunter : MonoBehaviour, IEnemyBrain
         EnemyHunter hunter = prefab.GetComponentInChildren<EnemyHunter>(true);
         hunter.enemy = hunter.GetComponent<Enemy>();
         hunter.hurtCollider = hunter.GetComponentInChildren<HurtCollider>(true);
-        hunter.photonView = prefab.GetComponent<PhotonView>();
+        hunter.photonView = hunter.GetComponent<PhotonView>();
         GameObject gun = EnemyPrefabs.Part(hunter.transform.Find("Visuals").gameObject, "Gun", new Vector3(0.35f, 1.3f, 0.4f), new Vector3(0.08f, 0.08f, 0.8f), Color.black);
         hunter.gunAimTransform = gun.transform;
         hunter.gunTipTransform = EnemyPrefabs.Child(gun, "Gun Tip").transform;

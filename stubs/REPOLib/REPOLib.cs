@@ -37,7 +37,7 @@ namespace REPOLib.Modules
             if (enemySetup != null && !s_registered.Contains(enemySetup)) s_registered.Add(enemySetup);
         }
 
-        /// Places each prefab of the setup, active, at the pose, runs its spawn, and returns the spawned parents.
+        /// Places each prefab of the setup, active, at the pose (its EnemyParent runs the spawn as it starts), and returns the spawned parents.
         public static List<EnemyParent> SpawnEnemy(EnemySetup enemySetup, Vector3 position, Quaternion rotation, bool spawnDespawned)
         {
             var spawned = new List<EnemyParent>();
@@ -50,8 +50,8 @@ namespace REPOLib.Modules
                 enemyObject.SetActive(true);
                 EnemyParent parent = enemyObject.GetComponentInChildren<EnemyParent>(true);
                 if (parent == null) { Object.Destroy(enemyObject); continue; }
-                parent.Spawn(position);
-                if (spawnDespawned) parent.Despawn();
+                parent.SpawnPosition = position;
+                parent.StartDespawned = spawnDespawned;
                 spawned.Add(parent);
             }
             return spawned;

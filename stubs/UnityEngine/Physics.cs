@@ -192,7 +192,7 @@ namespace UnityEngine
             return found;
         }
 
-        /// Every collider box the ray enters within maxDistance (slab test); a ray starting inside hits at distance 0.
+        /// Every collider box the ray enters within maxDistance (slab test); a box the ray starts inside is not hit.
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var hits = new List<RaycastHit>();
@@ -202,11 +202,9 @@ namespace UnityEngine
             {
                 Bounds b = c.bounds;
                 if (!PhysicsMath.Slab(origin, dir, b.min, b.max, out float tEnter, out float tExit, out int axis, out float sign)) continue;
-                if (tExit < 0f || tEnter > maxDistance) continue;
-                if (tEnter <= 0f)
-                    hits.Add(new RaycastHit { point = origin, normal = -dir, distance = 0f, collider = c });
-                else
-                    hits.Add(new RaycastHit { point = origin + dir * tEnter, normal = PhysicsMath.Axis(axis, sign), distance = tEnter, collider = c });
+                // As in Unity, a ray that starts inside a collider does not detect it.
+                if (tExit < 0f || tEnter > maxDistance || tEnter <= 0f) continue;
+                hits.Add(new RaycastHit { point = origin + dir * tEnter, normal = PhysicsMath.Axis(axis, sign), distance = tEnter, collider = c });
             }
             return hits.ToArray();
         }
