@@ -177,6 +177,22 @@ namespace FanRunnerTestClone
             }
         }
 
+        private void TryPreloadWitchVisualAssets()
+        {
+        }
+
+        private void TryFindWitchSetup()
+        {
+        }
+
+        private void TryInstallWitchPatches()
+        {
+        }
+
+        private void SpawnWitch()
+        {
+        }
+
         private void CaptureWitchOriginalDifficultyPools(object witchSetup)
         {
             // Runs only once per session. Later calls keep the first snapshot until
@@ -677,22 +693,6 @@ namespace FanRunnerTestClone
             spawnPosition = groundPosition;
             note = string.Empty;
             return false;
-        }
-
-        private void TryPreloadWitchVisualAssets()
-        {
-        }
-
-        private void TryFindWitchSetup()
-        {
-        }
-
-        private void TryInstallWitchPatches()
-        {
-        }
-
-        private void SpawnWitch()
-        {
         }
 
         private enum GuaranteedMobKind { Creeper, Huntsman, Oogly, Witch }
