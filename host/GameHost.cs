@@ -81,6 +81,7 @@ namespace FanRunnerHost
                 case "enemies": PrintEnemies(); break;
                 case "players": PrintPlayers(); break;
                 case "valuables": PrintValuables(); break;
+                case "sounds": PrintSounds(); break;
                 case "client": PhotonNetwork.SetClient(true); Console.WriteLine("Session: non-host client."); break;
                 case "host": PhotonNetwork.SetClient(false); Console.WriteLine("Session: host."); break;
                 case "quit": Quit(); return false;
@@ -182,6 +183,13 @@ namespace FanRunnerHost
             foreach (PlayerAvatar p in players.Where(p => p != null))
                 Console.WriteLine("  " + p.playerName + " at " + p.transform.position.ToString("F2") + " health " + p.playerHealth.health
                     + (p.playerHealth.dead ? " dead" : "") + (p.tumble.isTumbling ? " tumbling" : ""));
+        }
+
+        private static void PrintSounds()
+        {
+            var played = AudioLog.TakePlayed();
+            Console.WriteLine("Sounds played: " + played.Count);
+            foreach (string line in played) Console.WriteLine("  " + line);
         }
 
         private static void PrintValuables()

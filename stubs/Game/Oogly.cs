@@ -16,6 +16,10 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
     public int attacksRemaining = 3;
     public float stateTimer;
     public float flySpeed = 3f;
+    public AudioSource audioSource;
+    public AudioClip grabClip;
+    public AudioClip footstepClip;
+    private float _nextFootstep;
     public const float GrabRange = 1.6f;
     public const float HuntRange = 12f;
     public const float WrestleSeconds = 4f;
@@ -27,6 +31,9 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
         oogly.enemy = oogly.GetComponent<Enemy>();
         oogly.hurtCollider = oogly.GetComponentInChildren<HurtCollider>(true);
         oogly.rb = oogly.enemy.Rigidbody.rb;
+        oogly.audioSource = oogly.transform.Find("Visuals").gameObject.AddComponent<AudioSource>();
+        oogly.grabClip = AudioClip.Create("oogly_grab", 8820, 1, 44100, false);
+        oogly.footstepClip = AudioClip.Create("oogly_footstep", 2205, 1, 44100, false);
         return prefab;
     }
 
@@ -88,6 +95,7 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
                 if (Vector3.Distance(transform.position, target.transform.position + Vector3.up * 1.2f) <= GrabRange)
                 {
                     grabbedPlayer = target;
+                    audioSource.PlayOneShot(grabClip);
                     StateSet(State.GrabPlayer);
                 }
                 break;
@@ -128,6 +136,7 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
         Vector3 flat = point - before;
         flat.y = 0f;
         if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
+        if (Time.time >= _nextFootstep && transform.position != before) { _nextFootstep = Time.time + 0.4f; audioSource.PlayOneShot(footstepClip, 0.5f); }
         return Vector3.Distance(transform.position, point) < 0.05f;
     }
 }
