@@ -177,20 +177,213 @@ namespace FanRunnerTestClone
             }
         }
 
+        /// <summary>
+        /// Builds the Witch visual template once, before any witch spawns. A failure (for example
+        /// missing witch assets) is logged once; witches then keep the witch mod's own look.
+        /// </summary>
         private void TryPreloadWitchVisualAssets()
         {
+            if (_witchVisualPreloaded || _witchVisualPreloadAttempted) return;
+            string assetDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty, "assets");
+            try
+            {
+                BakedMeshAnimationPlayer.PreloadWitch(System.IO.Path.Combine(assetDirectory, "witch_animations.bin"), System.IO.Path.Combine(assetDirectory, "witch_model.obj"), message => Logger.LogWarning(message));
+            }
+            catch (Exception exception)
+            {
+                Logger.LogWarning("Minecraft Witch visual could not be preloaded; spawned witches keep the witch mod's own look: " + Unwrap(exception));
+            }
+            _witchVisualPreloadAttempted = true;
+            _witchVisualPreloaded = BakedMeshAnimationPlayer.IsWitchVisualTemplateReady;
         }
 
+        /// <summary>
+        /// The Witch is not cloned: the witch mod's own EnemySetup is used as it is. Returns quietly
+        /// while the mod, REPOLib or a level's enemy list is missing, so Update and the PickEnemies
+        /// prefix simply try again.
+        /// </summary>
         private void TryFindWitchSetup()
         {
+            try
+            {
+                Assembly repoLib = FindAssembly("REPOLib");
+                if (repoLib == null) return;
+                Type enemiesType = repoLib.GetType("REPOLib.Modules.Enemies", false);
+                Type witchType = FindLoadedType("EnemyWitch");
+                if (enemiesType == null || witchType == null) return;
+
+                PropertyInfo allEnemiesProperty = enemiesType.GetProperty("AllEnemies", StaticFlags);
+                IEnumerable allEnemies = allEnemiesProperty?.GetValue(null, null) as IEnumerable;
+                if (allEnemies == null) return;
+
+                object witchSetup = null;
+                foreach (object setup in allEnemies)
+                {
+                    if (setup == null) continue;
+                    FieldInfo setupSpawnObjects = setup.GetType().GetField("spawnObjects", InstanceFlags);
+                    IEnumerable prefabRefs = setupSpawnObjects?.GetValue(setup) as IEnumerable;
+                    if (prefabRefs == null) continue;
+                    foreach (object prefabRef in prefabRefs)
+                    {
+                        if (prefabRef == null) continue;
+                        PropertyInfo prefabProperty = prefabRef.GetType().GetProperty("Prefab", InstanceFlags);
+                        GameObject prefab = prefabProperty?.GetValue(prefabRef, null) as GameObject;
+                        if (prefab != null && prefab.GetComponentInChildren(witchType, true) != null) { witchSetup = setup; break; }
+                    }
+                    if (witchSetup != null) break;
+                }
+                if (witchSetup == null) return;
+
+                MethodInfo spawnEnemy = FindSpawnEnemyMethod(enemiesType, witchSetup.GetType());
+                if (spawnEnemy == null) throw new MissingMethodException(enemiesType.FullName, "SpawnEnemy(EnemySetup, Vector3, Quaternion, bool)");
+                // The pools are recorded before _witchSetup is set, so the pool clean-up cannot take
+                // the Witch out before its original pools are known.
+                CaptureWitchOriginalDifficultyPools(witchSetup);
+                _witchSetup = witchSetup;
+                _witchSpawnEnemyMethod = spawnEnemy;
+                _witchRegistered = true;
+                UnityEngine.Object setupObject = witchSetup as UnityEngine.Object;
+                Logger.LogInfo("Minecraft Witch found: " + (setupObject != null ? setupObject.name : witchSetup.ToString()) + " from com.sample.witch; original difficulty pools: " + (_witchOriginalDifficultyPools.Count == 0 ? "none yet" : string.Join(", ", _witchOriginalDifficultyPools.ToArray())) + ". It is kept out of the native rarity pools and spawned through REPOLib.");
+            }
+            catch (Exception exception)
+            {
+                Logger.LogError("Could not prepare the Minecraft Witch: " + Unwrap(exception));
+            }
         }
 
+        /// <summary>
+        /// Quiet while the witch mod is absent. The patch is installed once; Update retries it
+        /// until then.
+        /// </summary>
         private void TryInstallWitchPatches()
         {
+            if (_witchPatchesInstalled || _harmony == null) return;
+            Type witchType = FindLoadedType("EnemyWitch");
+            if (witchType == null) return;
+
+            try
+            {
+                if (!_witchBehaviourStartPatchInstalled)
+                {
+                    MethodInfo start = AccessTools.Method(witchType, "Start");
+                    MethodInfo postfix = AccessTools.Method(typeof(Plugin), nameof(WitchBehaviourStartPostfix));
+                    if (start == null || postfix == null)
+                    {
+                        Logger.LogWarning("Could not find EnemyWitch.Start; spawned witches keep their own look. The hook will retry.");
+                        return;
+                    }
+                    _harmony.Patch(start, postfix: new HarmonyMethod(postfix));
+                    _witchBehaviourStartPatchInstalled = true;
+                    Logger.LogInfo("Installed Minecraft Witch visual hook on " + start.DeclaringType.FullName + ".Start. Each spawned witch gets the preloaded Witch model and its own mesh renderers are hidden.");
+                }
+                _witchPatchesInstalled = _witchBehaviourStartPatchInstalled;
+            }
+            catch (Exception exception)
+            {
+                Logger.LogWarning("Could not install the Minecraft Witch visual hook; it will retry: " + Unwrap(exception));
+            }
+        }
+
+        /// <summary>
+        /// Puts the preloaded Witch model under each witch as it starts, fitted to the witch's own
+        /// body height and feet. Without a preloaded template the witch keeps its own look.
+        /// </summary>
+        private static void WitchBehaviourStartPostfix(object __instance)
+        {
+            Component witch = __instance as Component;
+            if (witch == null || !BakedMeshAnimationPlayer.IsWitchVisualTemplateReady) return;
+            GameObject visual = null;
+            try
+            {
+                string assetDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty, "assets");
+                Renderer[] original = witch.transform.root.GetComponentsInChildren<Renderer>(true);
+                Bounds originalBounds;
+                bool hasOriginalBounds = TryGetVisualBodyRendererBounds(original, out originalBounds);
+
+                visual = BakedMeshAnimationPlayer.LoadWitch(System.IO.Path.Combine(assetDirectory, "witch_animations.bin"), System.IO.Path.Combine(assetDirectory, "witch_model.obj"), message => Debug.LogWarning("[CreeperRunner] " + message));
+                visual.transform.SetParent(witch.transform, false);
+                visual.transform.localPosition = Vector3.zero;
+                visual.transform.localRotation = Quaternion.identity;
+                visual.transform.localScale = Vector3.one;
+
+                // Match the witch's own height, then line up the centres and the feet, as for the
+                // Creeper and the Huntsman.
+                Renderer[] visualRenderers = visual.GetComponentsInChildren<Renderer>(true);
+                Bounds visualBounds;
+                if (hasOriginalBounds && TryGetVisualBodyRendererBounds(visualRenderers, out visualBounds) && visualBounds.size.y > 0.001f)
+                {
+                    visual.transform.localScale = Vector3.one * Mathf.Clamp(originalBounds.size.y / visualBounds.size.y, 0.05f, 20f);
+                    TryGetVisualBodyRendererBounds(visualRenderers, out visualBounds);
+                    visual.transform.position += new Vector3(
+                        originalBounds.center.x - visualBounds.center.x,
+                        originalBounds.min.y - visualBounds.min.y,
+                        originalBounds.center.z - visualBounds.center.z);
+                }
+
+                // The walk advances only while the witch moves, and rests on frame 0 when it stops.
+                BakedMeshAnimationPlayer player = visual.GetComponent<BakedMeshAnimationPlayer>();
+                player.BindMovementTransform(witch.transform);
+                player.SetStandaloneMovementDriven(true);
+
+                for (int i = 0; i < original.Length; i++)
+                {
+                    Renderer renderer = original[i];
+                    if (renderer == null || renderer.transform.IsChildOf(visual.transform)) continue;
+                    if (renderer is MeshRenderer || renderer is SkinnedMeshRenderer) renderer.enabled = false;
+                }
+                Debug.Log("[CreeperRunner] Minecraft Witch visual attached to " + witch.transform.root.name + " (scale " + visual.transform.localScale.x.ToString("F2") + "); the witch's own mesh renderers are hidden.");
+            }
+            catch (Exception exception)
+            {
+                if (visual != null) UnityEngine.Object.Destroy(visual);
+                Debug.LogWarning("[CreeperRunner] Could not attach the Minecraft Witch visual; the witch keeps its own look: " + Unwrap(exception));
+            }
         }
 
         private void SpawnWitch()
         {
+            if (Time.unscaledTime < _nextSpawnAllowed) return;
+            // Shares the 0.75 s admin cooldown with the other spawn buttons.
+            _nextSpawnAllowed = Time.unscaledTime + 0.75f;
+
+            if (!IsHostOrSinglePlayer())
+            {
+                Logger.LogWarning("Only the host can spawn the Minecraft Witch.");
+                return;
+            }
+            if (!_witchRegistered || _witchSetup == null || _witchSpawnEnemyMethod == null)
+            {
+                Logger.LogWarning("Minecraft Witch is not ready yet. The witch mod's setup has not been found.");
+                return;
+            }
+            Component localPlayer = GetLocalPlayerAvatar();
+            if (localPlayer == null)
+            {
+                Logger.LogWarning("Could not find PlayerAvatar. Start a run before spawning the Minecraft Witch.");
+                return;
+            }
+
+            try
+            {
+                Transform pt = localPlayer.transform;
+                Vector3 forward = pt.forward;
+                forward.y = 0f;
+                if (forward.sqrMagnitude < 0.001f) forward = Vector3.forward;
+                forward.Normalize();
+                Vector3 spawnPosition = pt.position + forward * 3.0f + Vector3.up * 0.15f;
+                Quaternion spawnRotation = Quaternion.LookRotation(forward, Vector3.up);
+
+                if (!SpawnRegisteredEnemy(_witchSetup, _witchSpawnEnemyMethod, "MINECRAFT WITCH", spawnPosition, spawnRotation, "admin menu", false))
+                {
+                    Logger.LogError("REPOLib SpawnEnemy returned no spawned Witch EnemyParent. Check that a level is active and this client is host.");
+                    ShowMissionText("MINECRAFT WITCH SPAWN FAILED - CHECK LOG", Color.red);
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.LogError("Minecraft Witch spawn failed: " + Unwrap(exception));
+                ShowMissionText("MINECRAFT WITCH SPAWN FAILED", Color.red);
+            }
         }
 
         private void CaptureWitchOriginalDifficultyPools(object witchSetup)
@@ -229,7 +422,7 @@ namespace FanRunnerTestClone
                 // duplicates it. A failure on one pool is logged and the other pools are still
                 // tried.
                 if (pool == null || pool.IsReadOnly || pool.IsFixedSize || ContainsReference(pool, _witchSetup)) continue;
-                try { pool.Add(_witchSetup); }
+                try { pool.Add(_witchSetup); Logger.LogInfo("[RandomSpawn] Restored the Witch setup to " + _witchOriginalDifficultyPools[n] + "."); }
                 catch (Exception exception) { Logger.LogWarning("[RandomSpawn] Could not restore the Witch setup to " + _witchOriginalDifficultyPools[n] + ": " + Unwrap(exception)); }
             }
         }

@@ -29,35 +29,36 @@ namespace SampleWitch
             Logger.LogInfo("Witch enemy registered.");
         }
     }
+}
 
-    /// The witch: once started it walks a slow circle around where it spawned.
-    public class EnemyWitch : MonoBehaviour, IEnemyBrain
+/// The witch: once started it walks a slow circle around where it spawned, and stands still while stunned.
+/// Like the game's enemies it sits in the global namespace, where the plug-in looks it up by its bare name.
+public class EnemyWitch : MonoBehaviour, IEnemyBrain
+{
+    public Enemy enemy;
+    public float walkSpeed = 1.2f;
+    public bool started;
+    private Vector3 _center;
+    private float _angle;
+
+    public string StateName => started ? "Walk" : "Spawn";
+    void IEnemyBrain.Spawned() { _center = transform.position + transform.right * 2f; _angle = Mathf.Atan2(-transform.right.z, -transform.right.x); }
+    void IEnemyBrain.Died() { }
+    void IEnemyBrain.Seen(PlayerAvatar player) { }
+
+    private void Start()
     {
-        public Enemy enemy;
-        public float walkSpeed = 1.2f;
-        public bool started;
-        private Vector3 _center;
-        private float _angle;
+        enemy = GetComponent<Enemy>();
+        started = true;
+    }
 
-        public string StateName => started ? "Walk" : "Spawn";
-        void IEnemyBrain.Spawned() { _center = transform.position + transform.right * 2f; _angle = Mathf.PI; }
-        void IEnemyBrain.Died() { }
-        void IEnemyBrain.Seen(PlayerAvatar player) { }
-
-        private void Start()
-        {
-            enemy = GetComponent<Enemy>();
-            started = true;
-        }
-
-        private void Update()
-        {
-            if (enemy == null || enemy.Health.dead || !enemy.EnemyParent.Spawned) return;
-            Vector3 before = transform.position;
-            _angle += walkSpeed / 2f * Time.deltaTime;
-            transform.position = _center + new Vector3(Mathf.Cos(_angle), 0f, Mathf.Sin(_angle)) * 2f;
-            Vector3 step = transform.position - before;
-            if (step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
-        }
+    private void Update()
+    {
+        if (enemy == null || enemy.Health.dead || !enemy.EnemyParent.Spawned || enemy.IsStunned()) return;
+        Vector3 before = transform.position;
+        _angle += walkSpeed / 2f * Time.deltaTime;
+        transform.position = _center + new Vector3(Mathf.Cos(_angle), 0f, Mathf.Sin(_angle)) * 2f;
+        Vector3 step = transform.position - before;
+        if (step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
     }
 }
