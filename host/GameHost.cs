@@ -90,8 +90,15 @@ namespace FanRunnerHost
             return true;
         }
 
+        /// The game closing: the plug-ins are destroyed first (OnDestroy), the pools they leave are printed, then the rest.
         public void Quit()
         {
+            if (_manager != null) UnityEngine.Object.DestroyImmediate(_manager);
+            if (EnemyDirector.instance != null)
+            {
+                Console.WriteLine("Pools at close:");
+                PrintPools();
+            }
             EngineLoop.Shutdown();
             Console.WriteLine("Game closed.");
         }

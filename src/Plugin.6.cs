@@ -422,7 +422,7 @@ namespace FanRunnerTestClone
                 // duplicates it. A failure on one pool is logged and the other pools are still
                 // tried.
                 if (pool == null || pool.IsReadOnly || pool.IsFixedSize || ContainsReference(pool, _witchSetup)) continue;
-                try { pool.Add(_witchSetup); Logger.LogInfo("[RandomSpawn] Restored the Witch setup to " + _witchOriginalDifficultyPools[n] + "."); }
+                try { pool.Add(_witchSetup); }
                 catch (Exception exception) { Logger.LogWarning("[RandomSpawn] Could not restore the Witch setup to " + _witchOriginalDifficultyPools[n] + ": " + Unwrap(exception)); }
             }
         }

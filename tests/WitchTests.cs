@@ -29,9 +29,9 @@ namespace FanRunnerTests
             Assert.Matches(@"(?m)drawn: AnimatedMeshPart_0_Witch_Witch$", walked);
 
             string quit = After(output, "quit");
-            Assert.Contains("Restored the Witch setup to enemiesDifficulty2.", quit);
-            Assert.Contains("Restored the Witch setup to enemiesDifficulty3.", quit);
-            Assert.DoesNotContain("enemiesDifficulty1", quit);
+            Assert.Contains("enemiesDifficulty1: Enemy - Runner, Enemy - Hunter, Enemy - Oogly\n", quit.Replace("\r", ""));
+            Assert.Contains("enemiesDifficulty2: Enemy - Runner, Enemy - Hunter, Enemy - Oogly, Enemy - Witch\n", quit.Replace("\r", ""));
+            Assert.Contains("enemiesDifficulty3: Enemy - Runner, Enemy - Hunter, Enemy - Oogly, Enemy - Witch\n", quit.Replace("\r", ""));
         }
 
         [Fact]
@@ -47,7 +47,7 @@ namespace FanRunnerTests
                 Assert.Contains("[label] Oogly: READY", screen);
                 Assert.Contains("SUCCESS: spawned HUNTSMAN CLONE via admin menu.", output);
                 Assert.DoesNotContain("Minecraft Witch found", output);
-                Assert.DoesNotContain("Restored the Witch", output);
+                Assert.DoesNotContain("Enemy - Witch", After(output, "quit"));
                 Assert.DoesNotContain("Exception", output);
             }
         }
