@@ -79,6 +79,7 @@ namespace FanRunnerHost
                 case "hurt": WithEnemy(words[1], e => e.Enemy.Health.Hurt((int)Number(words, 2), (e.Enemy.transform.position - LocalPlayerPosition()).normalized)); break;
                 case "stun": WithEnemy(words[1], e => e.Enemy.Stun(Number(words, 2))); break;
                 case "enemies": PrintEnemies(); break;
+                case "look": WithEnemy(words[1], PrintLook); break;
                 case "players": PrintPlayers(); break;
                 case "valuables": PrintValuables(); break;
                 case "client": PhotonNetwork.SetClient(true); Console.WriteLine("Session: non-host client."); break;
@@ -161,6 +162,28 @@ namespace FanRunnerHost
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} [{1}] at {2} facing {3:0} state {4}/{5} health {6}{7} vision [{8}] drawn: {9}",
                     e.enemyName, e.name, enemy.transform.position.ToString("F2"), enemy.transform.eulerAngles.y, enemy.Brain?.StateName, enemy.CurrentState,
                     enemy.Health.healthCurrent, e.Spawned ? "" : " (despawned)", string.Join(" ", enemy.Vision.VisionTriggered.Keys), Drawn(e.gameObject)));
+            }
+        }
+
+        /// Each drawn renderer of the enemy: where it is, its tilt from upright and yaw, and the colour each
+        /// material slot shows (its property-block colour over its material's).
+        private static void PrintLook(EnemyParent e)
+        {
+            Console.WriteLine("Look of " + e.enemyName + ":");
+            foreach (Renderer r in e.GetComponentsInChildren<Renderer>().Where(r => r.enabled))
+            {
+                Transform t = r.transform;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} at {1} tilt {2:0} yaw {3:0}",
+                    r.gameObject.name, t.position.ToString("F2"), Vector3.Angle(t.up, Vector3.up), t.eulerAngles.y));
+                Material[] materials = r.sharedMaterials;
+                for (int i = 0; i < materials.Length; i++)
+                {
+                    var block = new MaterialPropertyBlock();
+                    r.GetPropertyBlock(block, i);
+                    string id = materials[i] != null && materials[i].HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
+                    Color c = block.HasProperty(id) ? block.GetColor(id) : materials[i] != null ? materials[i].GetColor(id) : Color.clear;
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "    colour[{0}] {1:0.00} {2:0.00} {3:0.00}", i, c.r, c.g, c.b));
+                }
             }
         }
 

@@ -37,7 +37,7 @@ namespace FanRunnerTestClone
         /// <summary>
         /// Added to the body-to-controller yaw on every alignment.
         /// </summary>
-        private float _modelYawCorrection = 180f;
+        [SerializeField] private float _modelYawCorrection = 180f;
         /// <summary>
         /// NaN marks that no facing has been logged yet.
         /// </summary>
