@@ -37,6 +37,7 @@ namespace FanRunnerTestClone
         /// <summary>
         /// Added to the body-to-controller yaw on every alignment.
         /// </summary>
+        [SerializeField]
         private float _modelYawCorrection = 180f;
         /// <summary>
         /// NaN marks that no facing has been logged yet.
