@@ -83,6 +83,8 @@ namespace FanRunnerHost
                 case "valuables": PrintValuables(); break;
                 case "client": PhotonNetwork.SetClient(true); Console.WriteLine("Session: non-host client."); break;
                 case "host": PhotonNetwork.SetClient(false); Console.WriteLine("Session: host."); break;
+                case "unload": Unload(); break;
+                case "objects": PrintObjects(rest); break;
                 case "quit": Quit(); return false;
                 default: Console.WriteLine("Unknown command: " + words[0]); break;
             }
@@ -93,6 +95,23 @@ namespace FanRunnerHost
         {
             EngineLoop.Shutdown();
             Console.WriteLine("Game closed.");
+        }
+
+        /// Destroys the plug-ins' manager object as the game does when it closes (their OnDestroy runs), but keeps the game running.
+        private void Unload()
+        {
+            UnityEngine.Object.Destroy(_manager);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Console.WriteLine("Plug-ins unloaded.");
+        }
+
+        /// Live GameObjects and assets (not components) whose name contains the text.
+        private static void PrintObjects(string text)
+        {
+            var found = Resources.FindObjectsOfTypeAll<UnityEngine.Object>().Where(o => !(o is Component) && o.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            Console.WriteLine("Objects: " + found.Count);
+            foreach (UnityEngine.Object o in found) Console.WriteLine("  " + o.name + " (" + o.GetType().Name + ")");
         }
 
         private static void LoadLevel(string[] words)

@@ -681,18 +681,157 @@ namespace FanRunnerTestClone
             return players;
         }
 
+        /// <summary>
+        /// Rings of probes around each player are snapped onto the baked NavMesh. A point counts
+        /// only when it is 18 m from every player (12 m when the map has no such point), has a
+        /// complete path from each player standing on the NavMesh and clear space for a mob.
+        /// </summary>
         private bool TryFindSafeRemoteGroundPosition(List<Transform> players, out Vector3 position, out string summary)
         {
             position = Vector3.zero;
-            summary = "not available yet";
+            // The NavMesh API is looked up by name once, with exact parameter types, because
+            // SamplePosition and CalculatePath also have query-filter overloads.
+            if (!_spawnNavMeshApiResolved)
+            {
+                _spawnNavMeshType = FindLoadedType("UnityEngine.AI.NavMesh");
+                _spawnNavMeshHitType = FindLoadedType("UnityEngine.AI.NavMeshHit");
+                _spawnNavMeshPathType = FindLoadedType("UnityEngine.AI.NavMeshPath");
+                if (_spawnNavMeshType != null && _spawnNavMeshHitType != null && _spawnNavMeshPathType != null)
+                {
+                    _spawnNavMeshSamplePosition = _spawnNavMeshType.GetMethod("SamplePosition", StaticFlags, null, new[] { typeof(Vector3), _spawnNavMeshHitType.MakeByRefType(), typeof(float), typeof(int) }, null);
+                    _spawnNavMeshCalculatePath = _spawnNavMeshType.GetMethod("CalculatePath", StaticFlags, null, new[] { typeof(Vector3), typeof(Vector3), typeof(int), _spawnNavMeshPathType }, null);
+                    _spawnNavMeshPathStatus = _spawnNavMeshPathType.GetProperty("status", InstanceFlags);
+                }
+                _spawnNavMeshApiResolved = _spawnNavMeshSamplePosition != null && _spawnNavMeshCalculatePath != null && _spawnNavMeshPathStatus != null;
+            }
+            if (!_spawnNavMeshApiResolved) { summary = "the game's NavMesh API (UnityEngine.AI.NavMesh) is not available"; return false; }
+            if (players == null || players.Count == 0) { summary = "no active player to measure from"; return false; }
+
+            // Players standing on the NavMesh are the path sources. The others still count for
+            // the distance rule.
+            List<Vector3> sources = new List<Vector3>();
+            for (int i = 0; i < players.Count; i++)
+            {
+                Vector3 playerOnMesh;
+                if (players[i] != null && TrySampleSpawnNavMesh(players[i].position, 2f, out playerOnMesh)) sources.Add(playerOnMesh);
+            }
+            if (sources.Count == 0) { summary = "no player stands on the baked NavMesh, so no complete path can be checked"; return false; }
+
+            float[] minimumDistances = { 18f, 12f };
+            float startAngle = UnityEngine.Random.Range(0f, 360f);
+            int sampled = 0, tooClose = 0, noPath = 0, blocked = 0;
+            for (int m = 0; m < minimumDistances.Length; m++)
+            {
+                float minimum = minimumDistances[m];
+                for (int p = 0; p < players.Count; p++)
+                {
+                    if (players[p] == null) continue;
+                    // Four rings from 2 m beyond the minimum, 16 probes each, starting at a random
+                    // angle. A probe off the map snaps to the NavMesh within 4 m or is dropped.
+                    for (int ring = 0; ring < 4; ring++)
+                    {
+                        for (int step = 0; step < 16; step++)
+                        {
+                            float angle = (startAngle + step * 22.5f) * Mathf.Deg2Rad;
+                            Vector3 probe = players[p].position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (minimum + 2f + ring * 6f);
+                            Vector3 candidate;
+                            if (!TrySampleSpawnNavMesh(probe, 4f, out candidate)) continue;
+                            sampled++;
+
+                            float nearest = float.MaxValue;
+                            for (int i = 0; i < players.Count; i++)
+                                if (players[i] != null) nearest = Mathf.Min(nearest, Vector3.Distance(players[i].position, candidate));
+                            if (nearest < minimum) { tooClose++; continue; }
+
+                            bool complete = true;
+                            for (int s = 0; s < sources.Count && complete; s++) complete = IsCompleteSpawnNavMeshPath(sources[s], candidate);
+                            if (!complete) { noPath++; continue; }
+
+                            // Room for a mob's body: nothing solid within 0.6 m of a point 1 m
+                            // above the floor. Players are far away, so the first one is skipped.
+                            if (!IsOoglySpawnCenterClear(candidate + Vector3.up * 1f, players[0], 0.6f)) { blocked++; continue; }
+
+                            position = candidate;
+                            summary = "NavMesh point " + nearest.ToString("F1") + "m from the nearest of " + players.Count + " player(s) (minimum " + minimum.ToString("F0") + "m" +
+                                (m > 0 ? "; compact-map fallback, no valid point 18m away" : string.Empty) + "); complete path from " + sources.Count + " player(s); clear space.";
+                            return true;
+                        }
+                    }
+                }
+            }
+
+            summary = "no NavMesh point 12m+ from every player with a complete path and clear space (sampled=" + sampled + ", tooClose=" + tooClose + ", noCompletePath=" + noPath + ", blocked=" + blocked + ").";
             return false;
         }
 
+        /// <summary>
+        /// The ground-anchored form of ResolveOoglySpawnPosition: the ceiling is looked for above
+        /// the NavMesh point, with the same height rule and clear-centre check. There is no
+        /// fallback height; without a usable ceiling the caller moves on to another mob.
+        /// </summary>
         private bool TryResolveOoglyAutoSpawnPosition(Vector3 groundPosition, out Vector3 spawnPosition, out string note)
         {
             spawnPosition = groundPosition;
-            note = string.Empty;
+            RaycastHit[] hits = Physics.RaycastAll(groundPosition + Vector3.up * 0.2f, Vector3.up, 22f, ~0, QueryTriggerInteraction.Ignore);
+            if (hits == null || hits.Length == 0)
+            {
+                note = "ceilingAnchor=not-found-within-22m above " + groundPosition.ToString("F2");
+                return false;
+            }
+
+            Array.Sort(hits, delegate(RaycastHit a, RaycastHit b) { return a.distance.CompareTo(b.distance); });
+            for (int i = 0; i < hits.Length; i++)
+            {
+                RaycastHit hit = hits[i];
+                Collider ceiling = hit.collider;
+                if (ceiling == null || !ceiling.enabled || ceiling.isTrigger) continue;
+                Rigidbody rigidbody = ceiling.attachedRigidbody;
+                if (rigidbody != null && !rigidbody.isKinematic) continue;
+
+                float ceilingAbove = hit.point.y - groundPosition.y;
+                if (ceilingAbove < 2.75f) continue;
+
+                float desiredHeight = Mathf.Clamp(ceilingAbove * 0.48f, 1.25f, 2.40f);
+                float[] nudges = { 0f, -0.30f, 0.30f, -0.60f, 0.60f };
+                for (int attempt = 0; attempt < nudges.Length; attempt++)
+                {
+                    float candidateOffset = Mathf.Clamp(desiredHeight + nudges[attempt], 1.10f, ceilingAbove - 1.15f);
+                    Vector3 candidate = groundPosition + Vector3.up * candidateOffset;
+                    // No player stands near this point, so only the plug-in's own transform is
+                    // passed as the one to skip.
+                    if (!IsOoglySpawnCenterClear(candidate, transform, 0.48f)) continue;
+
+                    spawnPosition = candidate;
+                    note = "ceilingAnchor='" + ceiling.name + "'@" + hit.point.ToString("F2") + "; ceilingAboveGround=" + ceilingAbove.ToString("F2") +
+                        "m; spawnHeight=" + candidateOffset.ToString("F2") + "m; clearanceToCeiling=" + (ceilingAbove - candidateOffset).ToString("F2") + "m; clearCenter=true";
+                    return true;
+                }
+            }
+
+            note = "ceilingAnchor=found-but-no-clear-centre above " + groundPosition.ToString("F2");
             return false;
+        }
+
+        private static bool TrySampleSpawnNavMesh(Vector3 point, float maxDistance, out Vector3 onMesh)
+        {
+            onMesh = point;
+            object[] args = new object[] { point, null, maxDistance, -1 };
+            object found = _spawnNavMeshSamplePosition.Invoke(null, args);
+            object hitPosition = found is bool && (bool)found ? ReadMemberValue(args[1], "position") : null;
+            if (!(hitPosition is Vector3)) return false;
+            onMesh = (Vector3)hitPosition;
+            return true;
+        }
+
+        /// <summary>
+        /// The status is compared by name, so the enum type itself is never needed.
+        /// </summary>
+        private static bool IsCompleteSpawnNavMeshPath(Vector3 from, Vector3 to)
+        {
+            object path = Activator.CreateInstance(_spawnNavMeshPathType);
+            _spawnNavMeshCalculatePath.Invoke(null, new object[] { from, to, -1, path });
+            object status = _spawnNavMeshPathStatus.GetValue(path, null);
+            return status != null && string.Equals(status.ToString(), "PathComplete", StringComparison.Ordinal);
         }
 
         private enum GuaranteedMobKind { Creeper, Huntsman, Oogly, Witch }
