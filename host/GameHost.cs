@@ -85,23 +85,35 @@ namespace FanRunnerHost
                 case "sounds": PrintSounds(); break;
                 case "client": PhotonNetwork.SetClient(true); Console.WriteLine("Session: non-host client."); break;
                 case "host": PhotonNetwork.SetClient(false); Console.WriteLine("Session: host."); break;
+                case "unload": Unload(); break;
+                case "objects": PrintObjects(rest); break;
                 case "quit": Quit(); return false;
                 default: Console.WriteLine("Unknown command: " + words[0]); break;
             }
             return true;
         }
 
-        /// The game closing: the plug-ins are destroyed first (OnDestroy), the pools they leave are printed, then the rest.
         public void Quit()
         {
-            if (_manager != null) UnityEngine.Object.DestroyImmediate(_manager);
-            if (EnemyDirector.instance != null)
-            {
-                Console.WriteLine("Pools at close:");
-                PrintPools();
-            }
             EngineLoop.Shutdown();
             Console.WriteLine("Game closed.");
+        }
+
+        /// Destroys the plug-ins' manager object as the game does when it closes (their OnDestroy runs), but keeps the game running.
+        private void Unload()
+        {
+            UnityEngine.Object.Destroy(_manager);
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+            Console.WriteLine("Plug-ins unloaded.");
+        }
+
+        /// Live GameObjects and assets (not components) whose name contains the text.
+        private static void PrintObjects(string text)
+        {
+            var found = Resources.FindObjectsOfTypeAll<UnityEngine.Object>().Where(o => !(o is Component) && o.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            Console.WriteLine("Objects: " + found.Count);
+            foreach (UnityEngine.Object o in found) Console.WriteLine("  " + o.name + " (" + o.GetType().Name + ")");
         }
 
         private static void LoadLevel(string[] words)
