@@ -78,6 +78,7 @@ namespace FanRunnerHost
                 case "spawn": Spawn(words[1], new Vector3(Number(words, 2), Number(words, 3), Number(words, 4))); break;
                 case "hurt": WithEnemy(words[1], e => e.Enemy.Health.Hurt((int)Number(words, 2), (e.Enemy.transform.position - LocalPlayerPosition()).normalized)); break;
                 case "stun": WithEnemy(words[1], e => e.Enemy.Stun(Number(words, 2))); break;
+                case "remove": WithEnemy(words[1], e => RemoveComponent(e, words[2])); break;
                 case "enemies": PrintEnemies(); break;
                 case "players": PrintPlayers(); break;
                 case "valuables": PrintValuables(); break;
@@ -136,6 +137,14 @@ namespace FanRunnerHost
             if (target == null) { Console.WriteLine("No enemy matches " + name + "."); return; }
             action(target);
             EngineLoop.RunFrame();
+        }
+
+        private static void RemoveComponent(EnemyParent enemy, string typeName)
+        {
+            Component component = enemy.GetComponentsInChildren<Component>(true).FirstOrDefault(c => c.GetType().Name == typeName);
+            if (component == null) { Console.WriteLine("No " + typeName + " on " + enemy.name + "."); return; }
+            Console.WriteLine("Removed " + typeName + " from " + component.gameObject.name + ".");
+            UnityEngine.Object.DestroyImmediate(component);
         }
 
         private static string Drawn(GameObject root)

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace FanRunnerTests
 {
@@ -49,6 +50,54 @@ namespace FanRunnerTests
             string errors = stderr.Result;
             if (process.ExitCode != 0 || errors.Length > 0) throw new InvalidOperationException("host failed (" + process.ExitCode + "):\n" + errors + "\n" + stdout);
             return stdout;
+        }
+
+        /// Runs the start with its commands typed one at a time on standard input, for a run that must read the
+        /// screen before it picks its next command (the game may choose what it shows at random). play gets
+        /// send(command): it types the command and waits for its echo; for `screen` it returns the printed
+        /// screen (through its "Mission:" line), for other commands "". Returns the whole log after quit.
+        public static string Interactive(Action<Func<string, string>> play)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "fanrunner-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "host.dll"));
+            var log = new StringBuilder();
+            using Process process = Process.Start(info);
+            var stderr = process.StandardError.ReadToEndAsync();
+            string ReadLine()
+            {
+                var line = process.StandardOutput.ReadLineAsync();
+                if (!line.Wait(120_000)) throw new TimeoutException("host printed nothing for 120 s:\n" + log);
+                if (line.Result == null) throw new InvalidOperationException("host ended early:\n" + stderr.Result + "\n" + log);
+                log.AppendLine(line.Result);
+                return line.Result;
+            }
+            string Send(string command)
+            {
+                process.StandardInput.WriteLine(command);
+                while (ReadLine() != "> " + command.Trim()) { }
+                if (command.Trim() != "screen") return "";
+                var screen = new StringBuilder();
+                string line;
+                do screen.AppendLine(line = ReadLine()); while (!line.StartsWith("Mission:", StringComparison.Ordinal));
+                return screen.ToString();
+            }
+            try
+            {
+                play(Send);
+                process.StandardInput.WriteLine("quit");
+                process.StandardInput.Close();
+                log.Append(process.StandardOutput.ReadToEnd());
+                if (!process.WaitForExit(300_000)) throw new TimeoutException("host did not finish");
+                if (process.ExitCode != 0 || stderr.Result.Length > 0) throw new InvalidOperationException("host failed (" + process.ExitCode + "):\n" + stderr.Result + "\n" + log);
+                return log.ToString();
+            }
+            finally
+            {
+                if (!process.HasExited) process.Kill(true);
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
         }
 
         /// The lines that a command printed: from its echo up to the next command's.

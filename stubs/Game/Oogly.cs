@@ -55,7 +55,11 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseGrabbedPlayer()
     {
-        if (grabbedPlayer != null) grabbedPlayer.TumbleStop();
+        if (grabbedPlayer != null)
+        {
+            Debug.Log("[EnemyOogly] " + enemy.EnemyParent.enemyName + " let go of " + grabbedPlayer.playerName + ".");
+            grabbedPlayer.TumbleStop();
+        }
         grabbedPlayer = null;
     }
 
@@ -88,6 +92,7 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
                 if (Vector3.Distance(transform.position, target.transform.position + Vector3.up * 1.2f) <= GrabRange)
                 {
                     grabbedPlayer = target;
+                    Debug.Log("[EnemyOogly] " + enemy.EnemyParent.enemyName + " grabbed " + target.playerName + ".");
                     StateSet(State.GrabPlayer);
                 }
                 break;
