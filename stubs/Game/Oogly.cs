@@ -62,7 +62,11 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseGrabbedPlayer()
     {
-        if (grabbedPlayer != null) grabbedPlayer.TumbleStop();
+        if (grabbedPlayer != null)
+        {
+            Debug.Log("[EnemyOogly] " + enemy.EnemyParent.enemyName + " let go of " + grabbedPlayer.playerName + ".");
+            grabbedPlayer.TumbleStop();
+        }
         grabbedPlayer = null;
     }
 
@@ -96,6 +100,7 @@ public class EnemyOogly : MonoBehaviour, IEnemyBrain
                 {
                     grabbedPlayer = target;
                     audioSource.PlayOneShot(grabClip);
+                    Debug.Log("[EnemyOogly] " + enemy.EnemyParent.enemyName + " grabbed " + target.playerName + ".");
                     StateSet(State.GrabPlayer);
                 }
                 break;
