@@ -78,7 +78,7 @@ namespace FanRunnerTests
         [Fact]
         public void TheDragonFollowsTheBodyAndGivesWayToTheStockLookWithoutIt()
         {
-            string output = Run("level\nwait 4\nkey F6\nclick OOGLY CLONE\nplayer 0 0 -20\nwait 8\nenemies\n"
+            string output = Run("level\nwait 0.5\nkey F6\nclick OOGLY CLONE\nplayer 0 0 -20\nwait 8\nenemies\n"
                 + "remove OOGLY Rigidbody\nwait 0.1\nenemies\n"
                 + "player 10 0 10\nclick OOGLY CLONE\nremove OOGLY Rigidbody\nwait 3.1\nenemies\nquit\n");
             Assert.Contains("[OoglyDragonVisual] Bound Dragon visual to native Oogly Rigidbody. root=Fan_OoglyClone(Clone)@(0.000, 1.728, 0.000);", output);

@@ -11,7 +11,7 @@ namespace FanRunnerTests
     {
         private const string Detected = "[RandomSpawn] Level detected. One random mod mob is scheduled in 10 seconds.";
         private const string Success = "[RandomSpawn] GUARANTEED SPAWN SUCCESS: ";
-        private static readonly Regex SuccessLine = new Regex(@"GUARANTEED SPAWN SUCCESS: (CREEPER RUNNER|SKELETON / HUNTSMAN|ENDER DRAGON) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)\. NavMesh point [\d.]+m from the nearest of \d+ player\(s\) \(minimum (\d+)m");
+        private static readonly Regex SuccessLine = new Regex(@"GUARANTEED SPAWN SUCCESS: (CREEPER RUNNER|SKELETON / HUNTSMAN|ENDER DRAGON|MINECRAFT WITCH) at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)\. NavMesh point [\d.]+m from the nearest of \d+ player\(s\) \(minimum (\d+)m");
 
         private static (string Label, float X, float Y, float Z, int Minimum) Spawned(string text)
         {
