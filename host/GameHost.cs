@@ -74,6 +74,7 @@ namespace FanRunnerHost
                 case "screen": PrintScreen(); break;
                 case "level": LoadLevel(words); break;
                 case "pools": PrintPools(); break;
+                case "objects": PrintObjects(rest); break;
                 case "player": MovePlayer(new Vector3(Number(words, 1), Number(words, 2), Number(words, 3)), words.Length > 4 ? Number(words, 4) : (float?)null); break;
                 case "spawn": Spawn(words[1], new Vector3(Number(words, 2), Number(words, 3), Number(words, 4))); break;
                 case "hurt": WithEnemy(words[1], e => e.Enemy.Health.Hurt((int)Number(words, 2), (e.Enemy.transform.position - LocalPlayerPosition()).normalized)); break;
@@ -81,6 +82,7 @@ namespace FanRunnerHost
                 case "enemies": PrintEnemies(); break;
                 case "players": PrintPlayers(); break;
                 case "valuables": PrintValuables(); break;
+                case "sounds": PrintSounds(); break;
                 case "client": PhotonNetwork.SetClient(true); Console.WriteLine("Session: non-host client."); break;
                 case "host": PhotonNetwork.SetClient(false); Console.WriteLine("Session: host."); break;
                 case "quit": Quit(); return false;
@@ -164,6 +166,22 @@ namespace FanRunnerHost
             }
         }
 
+        private static void PrintObjects(string part)
+        {
+            var found = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.name.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            Console.WriteLine("Objects matching " + part + ": " + found.Count);
+            foreach (Transform t in found)
+            {
+                // A mesh's pose shows as the sum of its vertex coordinates (it changes whenever a vertex moves).
+                Mesh mesh = t.GetComponent<MeshFilter>()?.sharedMesh;
+                string pose = mesh == null ? "" : string.Format(CultureInfo.InvariantCulture, " pose {0:0.0000}", mesh.vertices.Sum(v => v.x + v.y + v.z));
+                Collider collider = t.GetComponent<Collider>();
+                Renderer renderer = t.GetComponent<Renderer>();
+                string parts = (collider == null ? "" : collider.enabled ? " collider on" : " collider off") + (renderer == null ? "" : renderer.enabled ? " drawn" : " hidden");
+                Console.WriteLine("  " + t.gameObject.name + " at " + t.position.ToString("F2") + " rotation " + t.eulerAngles.ToString("F0") + " scale " + t.localScale.ToString("F2") + pose + parts);
+            }
+        }
+
         private static void PrintPools()
         {
             EnemyDirector director = EnemyDirector.instance;
@@ -182,6 +200,13 @@ namespace FanRunnerHost
             foreach (PlayerAvatar p in players.Where(p => p != null))
                 Console.WriteLine("  " + p.playerName + " at " + p.transform.position.ToString("F2") + " health " + p.playerHealth.health
                     + (p.playerHealth.dead ? " dead" : "") + (p.tumble.isTumbling ? " tumbling" : ""));
+        }
+
+        private static void PrintSounds()
+        {
+            var played = AudioLog.TakePlayed();
+            Console.WriteLine("Sounds played: " + played.Count);
+            foreach (string line in played) Console.WriteLine("  " + line);
         }
 
         private static void PrintValuables()

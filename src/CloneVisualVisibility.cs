@@ -4,6 +4,7 @@ namespace FanRunnerTestClone
 {
     internal sealed class CloneVisualVisibility : MonoBehaviour
     {
+        [SerializeField]
         private Renderer[] _renderers = System.Array.Empty<Renderer>();
 
         public void Initialize(Renderer[] renderers)

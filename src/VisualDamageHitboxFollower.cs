@@ -8,9 +8,13 @@ namespace FanRunnerTestClone
     /// </summary>
     internal sealed class VisualDamageHitboxFollower : MonoBehaviour
     {
+        [SerializeField]
         private Transform _source;
+        [SerializeField]
         private Vector3 _localCenter;
+        [SerializeField]
         private Vector3 _localSize;
+        [SerializeField]
         private BoxCollider _box;
 
         public void Initialize(Transform source, Vector3 localCenter, Vector3 localSize, BoxCollider box)

@@ -46,9 +46,10 @@ public class EnemyRunner : MonoBehaviour, IEnemyBrain
 
     void IEnemyBrain.Spawned() => OnSpawn();
     void IEnemyBrain.Died() => OnDeath();
+    /// It keeps the player it is after while that one is still in play; any player it sees then calls OnVision.
     void IEnemyBrain.Seen(PlayerAvatar player)
     {
-        targetPlayer = player;
+        if (targetPlayer == null || targetPlayer.isDisabled) targetPlayer = player;
         OnVision();
     }
 
@@ -178,6 +179,7 @@ public class EnemyRunnerAnim : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SfxAttackSlash()
     {
+        Debug.Log("[EnemyRunnerAnim] " + controller.enemy.EnemyParent.enemyName + " slashes.");
         audioSource.PlayOneShot(slashClip);
     }
 
