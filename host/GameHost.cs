@@ -74,6 +74,7 @@ namespace FanRunnerHost
                 case "screen": PrintScreen(); break;
                 case "level": LoadLevel(words); break;
                 case "pools": PrintPools(); break;
+                case "objects": PrintObjects(rest); break;
                 case "player": MovePlayer(new Vector3(Number(words, 1), Number(words, 2), Number(words, 3)), words.Length > 4 ? Number(words, 4) : (float?)null); break;
                 case "spawn": Spawn(words[1], new Vector3(Number(words, 2), Number(words, 3), Number(words, 4))); break;
                 case "hurt": WithEnemy(words[1], e => e.Enemy.Health.Hurt((int)Number(words, 2), (e.Enemy.transform.position - LocalPlayerPosition()).normalized)); break;
@@ -87,7 +88,7 @@ namespace FanRunnerHost
                 case "client": PhotonNetwork.SetClient(true); Console.WriteLine("Session: non-host client."); break;
                 case "host": PhotonNetwork.SetClient(false); Console.WriteLine("Session: host."); break;
                 case "unload": Unload(); break;
-                case "objects": PrintObjects(rest); break;
+                case "loaded": PrintLoaded(rest); break;
                 case "quit": Quit(); return false;
                 default: Console.WriteLine("Unknown command: " + words[0]); break;
             }
@@ -109,11 +110,11 @@ namespace FanRunnerHost
             Console.WriteLine("Plug-ins unloaded.");
         }
 
-        /// Live GameObjects and assets (not components) whose name contains the text.
-        private static void PrintObjects(string text)
+        /// Every loaded GameObject and asset (not components), active or not, whose name contains the text.
+        private static void PrintLoaded(string text)
         {
             var found = Resources.FindObjectsOfTypeAll<UnityEngine.Object>().Where(o => !(o is Component) && o.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
-            Console.WriteLine("Objects: " + found.Count);
+            Console.WriteLine("Loaded: " + found.Count);
             foreach (UnityEngine.Object o in found) Console.WriteLine("  " + o.name + " (" + o.GetType().Name + ")");
         }
 
@@ -213,6 +214,22 @@ namespace FanRunnerHost
                     Color c = block.HasProperty(id) ? block.GetColor(id) : materials[i] != null ? materials[i].GetColor(id) : Color.clear;
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "    colour[{0}] {1:0.00} {2:0.00} {3:0.00}", i, c.r, c.g, c.b));
                 }
+            }
+        }
+
+        private static void PrintObjects(string part)
+        {
+            var found = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.name.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            Console.WriteLine("Objects matching " + part + ": " + found.Count);
+            foreach (Transform t in found)
+            {
+                // A mesh's pose shows as the sum of its vertex coordinates (it changes whenever a vertex moves).
+                Mesh mesh = t.GetComponent<MeshFilter>()?.sharedMesh;
+                string pose = mesh == null ? "" : string.Format(CultureInfo.InvariantCulture, " pose {0:0.0000}", mesh.vertices.Sum(v => v.x + v.y + v.z));
+                Collider collider = t.GetComponent<Collider>();
+                Renderer renderer = t.GetComponent<Renderer>();
+                string parts = (collider == null ? "" : collider.enabled ? " collider on" : " collider off") + (renderer == null ? "" : renderer.enabled ? " drawn" : " hidden");
+                Console.WriteLine("  " + t.gameObject.name + " at " + t.position.ToString("F2") + " rotation " + t.eulerAngles.ToString("F0") + " scale " + t.localScale.ToString("F2") + pose + parts);
             }
         }
 

@@ -124,11 +124,11 @@ namespace FanRunnerTests
         [Fact]
         public void UnloadingClosesTheMenuAndDestroysTheCloneSetupsAndPrefabHolders()
         {
-            string output = Run("level\nwait 1\nkey F6\nobjects PrefabHolder\nobjects Enemy - \nunload\nscreen\nobjects PrefabHolder\nobjects Enemy - \npools\nwait 11\nenemies\nquit\n");
-            Assert.Contains("Objects: 3", After(output, "objects PrefabHolder"));
-            Assert.Contains("Enemy - Oogly Clone (EnemySetup)", After(output, "objects Enemy -"));
-            Assert.Contains("Objects: 0", After(output, "objects PrefabHolder", 2));
-            string setups = After(output, "objects Enemy -", 2);
+            string output = Run("level\nwait 1\nkey F6\nloaded PrefabHolder\nloaded Enemy - \nunload\nscreen\nloaded PrefabHolder\nloaded Enemy - \npools\nwait 11\nenemies\nquit\n");
+            Assert.Contains("Loaded: 3", After(output, "loaded PrefabHolder"));
+            Assert.Contains("Enemy - Oogly Clone (EnemySetup)", After(output, "loaded Enemy -"));
+            Assert.Contains("Loaded: 0", After(output, "loaded PrefabHolder", 2));
+            string setups = After(output, "loaded Enemy -", 2);
             foreach (string clone in new[] { "Creeper Runner", "Huntsman Clone", "Oogly Clone" }) Assert.DoesNotContain(clone, setups);
             Assert.Contains("Enemy - Runner (EnemySetup)", setups);
             Assert.Contains("Screen (0 elements; cursor Locked, hidden)", After(output, "screen"));
