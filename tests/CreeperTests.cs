@@ -11,10 +11,11 @@ namespace FanRunnerTests
         [Fact]
         public void TheFuseEndsInOneBlastThatHurtsThePlayersInRangeAndKillsTheCreeper()
         {
-            // Three players at x 0, 1.5 and 3; the local one walks to x 5, so the Creeper blows up beside it.
+            // Three players at x 0, 1.5 and 3; the local one walks to x 5, so the Creeper blows up beside it. All within
+            // the first 10 s of the level, before the guaranteed random spawn brings another mob.
             string polls = string.Concat(Enumerable.Repeat("wait 0.1\nobjects CreeperRunner_\nobjects Explosion Effect\n", 8));
-            string output = Run("level 3\nwait 4\nplayer 5 0 0 90\nkey F6\nclick CREEPER RUNNER\nwait 1.5\nsounds\nwait 2.4\n" + polls
-                + "players\nwait 1\nenemies\nwait 5\nobjects CreeperRunner_\nquit\n");
+            string output = Run("level 3\nwait 0.5\nplayer 5 0 0 90\nkey F6\nclick CREEPER RUNNER\nwait 1.5\nsounds\nwait 2.4\n" + polls
+                + "players\nwait 1\nenemies\nwait 3\nobjects CreeperRunner_\nquit\n");
             Assert.Contains("FUSE STARTED: activation distance=2.0 m; detonation in 3.0 s; blast radius=3.0 m; player damage=100.", output);
             Assert.Contains("CreeperRunner_creeper_fuse at", After(output, "sounds"));
             Assert.Matches(@"\[ParticleScriptExplosion\] Spawn at .* size 3 damage 0 enemyDamage 0\.", output);
