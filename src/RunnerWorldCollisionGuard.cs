@@ -154,12 +154,11 @@ namespace FanRunnerTestClone
                     continue;
 
                 Transform candidateTransform = collider.transform;
-                // Hits on this object, its children, its ancestors, anything else under its root
-                // (its own physics body) or any player avatar never block the clone.
+                // Hits on this object, its children, its ancestors or any player avatar never
+                // block the clone.
                 if (candidateTransform == transform ||
                     candidateTransform.IsChildOf(transform) ||
                     transform.IsChildOf(candidateTransform) ||
-                    candidateTransform.IsChildOf(transform.root) ||
                     IsPlayerCollider(collider))
                     continue;
 

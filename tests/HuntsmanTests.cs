@@ -31,7 +31,7 @@ namespace FanRunnerTests
             Assert.Contains("Huntsman cosmetic arrow landed at (0.00, 1.20, 0.00).", shot);
             Assert.Contains("Animation changed: Huntsman_Walk -> Huntsman_Attack.", shot);
             Assert.Contains("Animation changed: Huntsman_Attack -> Huntsman_Walk.", shot);
-            Assert.Contains("drawn: CreeperMesh_Arrow, " + Model, After(output, "enemies"));
+            Assert.Contains("drawn: " + Model + ", CreeperMesh_Arrow", After(output, "enemies"));
             Assert.Contains("drawn: " + Model, After(output, "enemies", 2));
             Assert.DoesNotContain("Arrow", After(output, "enemies", 2));
         }

@@ -41,7 +41,8 @@ namespace FanRunnerTests
             double expected = (Math.Atan2(-x, -z) * 180.0 / Math.PI + 360.0) % 360.0;
             double off = Math.Abs(expected - int.Parse(listed.Groups[3].Value)) % 360.0;
             Assert.True(Math.Min(off, 360.0 - off) < 10.0, "not facing the player: " + enemies);
-            Assert.Contains(" HAS SPAWNED", After(output, "screen"));
+            // The three clones carry the banner; the witch mod's own setup has none.
+            if (spawn.Label != "MINECRAFT WITCH") Assert.Contains(" HAS SPAWNED", After(output, "screen"));
 
             // No second one on that level; the next level schedules and spawns its own.
             Assert.Contains("Enemies: 1", After(output, "enemies", 3));

@@ -376,8 +376,8 @@ public class ParticleScriptExplosion : MonoBehaviour
 }
 
 /// Builds the game's enemy prefabs: root (EnemyParent) / Enable / Controller (PhotonView, Enemy, the brain,
-/// EnemyHealth, EnemyVision, EnemyStateInvestigate, agent) with Visuals, Feet and Hurt Collider under it, and
-/// a Rigidbody child. Prefabs are inactive.
+/// EnemyHealth, EnemyVision, EnemyStateInvestigate, agent) with Visuals, Feet, Hurt Collider and the physics
+/// body (Rigidbody) under it. Prefabs are inactive.
 public static class EnemyPrefabs
 {
     public static EnemySetup Setup(string name, GameObject prefab)
@@ -430,7 +430,7 @@ public static class EnemyPrefabs
         hurtCollider.playerDamage = damage;
         hurt.SetActive(false);
 
-        GameObject body = Child(enable, "Rigidbody");
+        GameObject body = Child(controller, "Rigidbody");
         EnemyRigidbody enemyBody = body.AddComponent<EnemyRigidbody>();
         enemyBody.enemy = enemy;
         enemyBody.BodyHeight = height;

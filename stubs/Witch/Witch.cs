@@ -31,7 +31,7 @@ namespace SampleWitch
     }
 }
 
-/// The witch: once started it walks a slow circle around where it spawned, and stands still while stunned.
+/// The witch: a moment after it spawns it walks a slow circle from where it spawned, and stands still while stunned.
 /// Like the game's enemies it sits in the global namespace, where the plug-in looks it up by its bare name.
 public class EnemyWitch : MonoBehaviour, IEnemyBrain
 {
@@ -40,9 +40,11 @@ public class EnemyWitch : MonoBehaviour, IEnemyBrain
     public bool started;
     private Vector3 _center;
     private float _angle;
+    private float _walkFrom;
+    public const float SpawnSeconds = 1.5f;
 
-    public string StateName => started ? "Walk" : "Spawn";
-    void IEnemyBrain.Spawned() { _center = transform.position + transform.right * 2f; _angle = Mathf.Atan2(-transform.right.z, -transform.right.x); }
+    public string StateName => started && Time.time >= _walkFrom ? "Walk" : "Spawn";
+    void IEnemyBrain.Spawned() { _center = transform.position + transform.right * 2f; _angle = Mathf.Atan2(-transform.right.z, -transform.right.x); _walkFrom = Time.time + SpawnSeconds; }
     void IEnemyBrain.Died() { }
     void IEnemyBrain.Seen(PlayerAvatar player) { }
 
@@ -54,7 +56,8 @@ public class EnemyWitch : MonoBehaviour, IEnemyBrain
 
     private void Update()
     {
-        if (enemy == null || enemy.Health.dead || !enemy.EnemyParent.Spawned || enemy.IsStunned()) return;
+        // It stands where it spawned for a moment, like the game's enemies in their spawn state.
+        if (enemy == null || enemy.Health.dead || !enemy.EnemyParent.Spawned || enemy.IsStunned() || Time.time < _walkFrom) return;
         Vector3 before = transform.position;
         _angle += walkSpeed / 2f * Time.deltaTime;
         transform.position = _center + new Vector3(Mathf.Cos(_angle), 0f, Mathf.Sin(_angle)) * 2f;
