@@ -191,7 +191,7 @@ namespace FanRunnerHost
                 Enemy enemy = e.Enemy;
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} [{1}] at {2} facing {3:0} state {4}/{5} health {6}{7} vision [{8}] drawn: {9}",
                     e.enemyName, e.name, enemy.transform.position.ToString("F2"), enemy.transform.eulerAngles.y, enemy.Brain?.StateName, enemy.CurrentState,
-                    enemy.Health.healthCurrent, e.Spawned ? "" : " (despawned)", string.Join(" ", enemy.Vision.VisionTriggered.Keys), Drawn(e.gameObject)));
+                    enemy.Health.healthCurrent, e.Spawned ? "" : " (despawned)", string.Join(" ", enemy.Vision.VisionTriggered.Select(v => v.Key + (v.Value ? "=seen" : "=unseen"))), Drawn(e.gameObject)));
             }
         }
 

@@ -10,11 +10,13 @@ namespace FanRunnerTests
         [Fact]
         public void TheCreeperSpawnsThreeMetresAheadFacingTheSameWayWithPlayersInItsVision()
         {
-            string output = Run(Ready + "player 0 0 0 90\nclick CREEPER RUNNER\nwait 0.1\nenemies\nquit\n");
+            string output = Run(Ready + "player 0 0 0 90\nclick CREEPER RUNNER\nenemies\nwait 0.1\nenemies\nquit\n");
             Assert.Contains("SUCCESS: spawned CREEPER RUNNER via admin menu.", output);
+            // Before the Creeper's first frame its vision already knows the player: PlayerAdded, not sight.
+            Assert.Matches(@"CREEPER RUNNER .* vision \[\d+=unseen\]", After(output, "enemies"));
             Assert.Matches(@"\[EnemyParent\] CREEPER RUNNER spawned at \(3\.00, 0\.15, -?0\.00\)\.", output);
-            string enemies = After(output, "enemies");
-            Assert.Matches(@"CREEPER RUNNER \[Fan_CreeperRunner\(Clone\)\] at \(3\.00, 0\.15, -?0\.00\) facing 90 state \w+/\w+ health 100 vision \[\d+\] drawn: AnimatedMeshPart_0_Creeper_Creeper", enemies);
+            string enemies = After(output, "enemies", 2);
+            Assert.Matches(@"CREEPER RUNNER \[Fan_CreeperRunner\(Clone\)\] at \(3\.00, 0\.15, -?0\.00\) facing 90 state \w+/\w+ health 100 vision \[\d+=seen\] drawn: AnimatedMeshPart_0_Creeper_Creeper, CREEPER_RUNNER_GREEN_MARKER", enemies);
         }
 
         [Fact]

@@ -6,7 +6,7 @@ namespace FanRunnerTests
     /// The three clones are built from the vanilla prefabs once a level is there, and F6 offers them.
     public class BuildTests
     {
-        private static readonly string Output = Run("wait 2\nlevel\nwait 4\npools\nkey F6\nscreen\nquit\n");
+        private static readonly string Output = Run("wait 2\nlevel\nwait 4\npools\nloaded Creeper Runner\nkey F6\nscreen\nquit\n");
 
         [Fact]
         public void TheCreeperIsBuiltWithItsBakedModelAndKeptOutOfThePools()
@@ -21,6 +21,7 @@ namespace FanRunnerTests
             Assert.Contains("REPOLib AllEnemies: Enemy - Runner, Enemy - Hunter, Enemy - Oogly, Enemy - Witch", pools);
             Assert.DoesNotContain("Creeper Runner", pools.Substring(0, pools.IndexOf("REPOLib")));
             Assert.Contains("enemiesDifficulty1: Enemy - Runner, Enemy - Hunter, Enemy - Oogly", pools);
+            Assert.Contains("Enemy - Creeper Runner (EnemySetup)", After(Output, "loaded Creeper Runner"));
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace FanRunnerTests
             Assert.Contains("Enemy Valuable (Essence) at (0.00, 1.40, 3.50) drawn: CreeperMesh_Wood", valuables);
             Assert.Contains("Enemy Valuable (Essence) at (0.00, 1.25, -30.00) drawn: Enemy Valuable (Essence)", valuables);
             Assert.Equal(2, Count(output, "[EnemyParent] HUNTSMAN spawned at (0.00, 0.15, 3.50)."));
-            Assert.Matches(@"HUNTSMAN \[Fan_HuntsmanClone\(Clone\)\] at .* health 100 vision \[\d+\] drawn: " + Model + "\n", After(output, "enemies"));
+            Assert.Matches(@"HUNTSMAN \[Fan_HuntsmanClone\(Clone\)\] at .* health 100 vision \[[^\]]*\] drawn: " + Model + "\n", After(output, "enemies"));
         }
     }
 }
