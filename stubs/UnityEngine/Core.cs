@@ -186,11 +186,6 @@ namespace UnityEngine
 
         public static GameObject Find(string name)
             => s_live.OfType<GameObject>().FirstOrDefault(g => Alive(g) && g.activeInHierarchy && g.name == name);
-
-        internal override void OnDestroyedByEngine()
-        {
-            base.OnDestroyedByEngine();
-        }
     }
 
     public class Component : Object
@@ -364,8 +359,6 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float Seconds;
@@ -376,14 +369,6 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSecondsRealtime(float time) { Seconds = time; }
     }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
@@ -434,7 +419,6 @@ namespace UnityEngine
     {
         internal bool _awoken, _started, _startQueued;
         internal readonly List<Coroutine> _coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -450,10 +434,6 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Done = true; _coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in _coroutines.Where(c => c.Stack.Contains(routine)).ToList()) StopCoroutine(c);
-        }
         public void StopAllCoroutines() { foreach (Coroutine c in _coroutines) c.Done = true; _coroutines.Clear(); }
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
         private IEnumerator InvokeLater(string methodName, float time)
@@ -461,7 +441,6 @@ namespace UnityEngine
             yield return new WaitForSeconds(time);
             EngineLoop.SendMessage(this, methodName);
         }
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// The engine's frame loop and lifecycle bookkeeping; the host drives it one frame at a time.
@@ -494,7 +473,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in LiveBehaviours()) if (b.isActiveAndEnabled && b._started) SendMessage(b, "OnGUI");
             GUI.EndFrame();
             Input.EndFrame();
-            FlushDestroyed(false);
+            FlushDestroyed();
         }
 
         private static List<MonoBehaviour> LiveBehaviours()
@@ -599,10 +578,10 @@ namespace UnityEngine
             if (!s_pendingDestroy.Any(p => ReferenceEquals(p.obj, obj) && p.when <= when)) s_pendingDestroy.Add((obj, when));
         }
 
-        /// Destroys what is due (everything when <paramref name="all"/>), as Unity does at the end of a frame.
-        public static void FlushDestroyed(bool all)
+        /// Destroys what is due, as Unity does at the end of a frame.
+        private static void FlushDestroyed()
         {
-            var due = s_pendingDestroy.Where(p => all || p.when <= Time.time).ToList();
+            var due = s_pendingDestroy.Where(p => p.when <= Time.time).ToList();
             s_pendingDestroy.RemoveAll(p => due.Contains(p));
             foreach (var (obj, _) in due) if (Object.Alive(obj)) DestroyNow(obj);
         }
@@ -659,16 +638,6 @@ namespace UnityEngine
             foreach (GameObject go in Object.s_live.OfType<GameObject>().Where(g => Object.Alive(g) && g.transform.parent == null).ToList())
                 if (Object.Alive(go)) DestroyNow(go);
             s_pendingDestroy.Clear();
-        }
-
-        /// Forgets every object and resets time and input: a fresh engine for the next run in the same process.
-        public static void Reset()
-        {
-            Object.s_live.Clear();
-            s_pendingDestroy.Clear();
-            Time.Reset();
-            Input.EndFrame();
-            GUI.Reset();
         }
     }
 
@@ -843,7 +812,6 @@ namespace UnityEngine
             s_unscaled += seconds;
             s_time += s_delta;
         }
-        internal static void Reset() { s_time = s_unscaled = s_delta = s_unscaledDelta = 0f; s_frame = 0; timeScale = 1f; }
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -858,13 +826,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static string dataPath => AppDomain.CurrentDomain.BaseDirectory;
-        public static string persistentDataPath => AppDomain.CurrentDomain.BaseDirectory;
     }
 
     public static class Debug
@@ -897,8 +858,6 @@ namespace UnityEngine
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
         public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | (1 << i));
-        /// Lets the game name its own layers, as its project settings do.
-        public static void DefineLayer(int layer, string layerName) => s_names[layer] = layerName;
     }
 }
 
@@ -907,16 +866,13 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
         public int handle { get; internal set; }
         public bool IsValid() => true;
     }
 
     public static class SceneManager
     {
-        private static Scene s_active = new Scene { name = "Main", buildIndex = 0, handle = 1 };
+        private static readonly Scene s_active = new Scene { name = "Main", handle = 1 };
         public static Scene GetActiveScene() => s_active;
-        /// The stand-in game calls this when it loads a level.
-        public static void SetActiveSceneName(string name) => s_active = new Scene { name = name, buildIndex = s_active.buildIndex + 1, handle = s_active.handle + 1 };
     }
 }

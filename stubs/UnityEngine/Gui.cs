@@ -104,7 +104,6 @@ namespace UnityEngine
             s_pendingClick = null;
         }
 
-        internal static void Reset() { s_current.Clear(); s_last = new List<GuiElement>(); s_pendingClick = null; }
 
         internal static void Record(string kind, string text, Rect rect, Texture texture = null)
             => s_current.Add(new GuiElement { Kind = kind, Text = text, Rect = rect, Enabled = enabled, Color = color, Texture = texture != null ? texture.name : null });
