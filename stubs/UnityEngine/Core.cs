@@ -374,14 +374,16 @@ namespace UnityEngine
         internal readonly MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal bool Done;
+        internal int LastStepFrame = -1;
         internal float WaitUntil = -1f;
         internal bool WaitRealtime;
         internal Coroutine WaitFor;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Stack.Push(routine); }
 
-        // Runs the routine until it yields something that makes it wait; false once it has finished.
+        // Runs the routine until it yields something that makes it wait, or until it has finished.
         internal void Step()
         {
+            LastStepFrame = Time.frameCount;
             while (!Done)
             {
                 if (Stack.Count == 0) { Done = true; return; }
@@ -455,26 +457,30 @@ namespace UnityEngine
         {
             Time.Advance(FrameSeconds);
             Input.BeginFrame();
-            foreach (MonoBehaviour b in LiveBehaviours())
-                if (b._awoken && !b._started && b.isActiveAndEnabled) { b._started = true; RunStart(b); }
-            foreach (MonoBehaviour b in LiveBehaviours()) if (b.isActiveAndEnabled && b._started) SendMessage(b, "Update");
-            foreach (MonoBehaviour b in LiveBehaviours())
+            List<MonoBehaviour> behaviours = LiveBehaviours();
+            foreach (MonoBehaviour b in behaviours)
+                if (Object.Alive(b) && b._awoken && !b._started && b.isActiveAndEnabled) { b._started = true; RunStart(b); }
+            foreach (MonoBehaviour b in behaviours) if (Ready(b)) SendMessage(b, "Update");
+            foreach (MonoBehaviour b in behaviours)
             {
                 if (!Object.Alive(b) || !b.gameObject.activeInHierarchy) continue;
+                // A routine that already ran this frame (started during it) waits for the next one.
                 foreach (Coroutine c in b._coroutines.ToArray())
                 {
-                    if (c.Done || !c.Ready()) continue;
+                    if (c.Done || c.LastStepFrame == Time.frameCount || !c.Ready()) continue;
                     c.Step();
                 }
                 b._coroutines.RemoveAll(c => c.Done);
             }
-            foreach (MonoBehaviour b in LiveBehaviours()) if (b.isActiveAndEnabled && b._started) SendMessage(b, "LateUpdate");
+            foreach (MonoBehaviour b in behaviours) if (Ready(b)) SendMessage(b, "LateUpdate");
             GUI.BeginFrame();
-            foreach (MonoBehaviour b in LiveBehaviours()) if (b.isActiveAndEnabled && b._started) SendMessage(b, "OnGUI");
+            foreach (MonoBehaviour b in behaviours) if (Ready(b)) SendMessage(b, "OnGUI");
             GUI.EndFrame();
             Input.EndFrame();
             FlushDestroyed();
         }
+
+        private static bool Ready(MonoBehaviour b) => Object.Alive(b) && b.isActiveAndEnabled && b._started;
 
         private static List<MonoBehaviour> LiveBehaviours()
             => Object.s_live.OfType<MonoBehaviour>().Where(b => Object.Alive(b) && b.gameObject != null).ToList();
