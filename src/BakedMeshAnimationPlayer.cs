@@ -841,8 +841,9 @@ namespace FanRunnerTestClone
                 );
             }
 
-            // Controllers without runner state play attacks through to the end. Otherwise they
-            // walk while the smoothed speed is above 0.08 and hold frame 0 below it.
+            // Controllers without runner state play attacks through to the end, then walk (or the
+            // loop clip PlayLoopClip chose) while the smoothed speed is above 0.08 and hold frame
+            // 0 below it.
             if (!_useRunnerState)
             {
                 if (_attackActive)
@@ -855,8 +856,8 @@ namespace FanRunnerTestClone
                     // Leaving the attack clip starts a timed blend, so the model does not snap
                     // back to the walk pose.
                     BeginPoseTransition(HuntsmanPoseTransitionSeconds);
+                    SelectClip(_walkClipName, true, false);
                 }
-                SelectClip(_walkClipName, true, false);
                 if (_runnerPlanarSpeed <= 0.08f)
                 {
                     ApplyFrame(0, 0.0f);

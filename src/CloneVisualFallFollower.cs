@@ -262,7 +262,7 @@ namespace FanRunnerTestClone
                     // When stunned but upright, the model is tipped 82° about its own X axis and
                     // its pivot is lowered toward the ground.
                     fallenRotation = _runnerTransform.rotation * _uprightLocalRotation * Quaternion.Euler(82f, 0f, 0f);
-                    fallenPivot = _runnerTransform.TransformPoint(_uprightLocalPosition);
+                    fallenPivot = _runnerTransform.TransformPoint(_uprightLocalPosition + _uprightLocalRotation * _modelLocalPivot);
                     if (_feetTransform != null)
                     {
                         // The lying model's centre sits half its depth above the feet, plus 0.02.

@@ -1764,7 +1764,7 @@ namespace FanRunnerTestClone
                         // Alpha is 1 out to 0.34 of the radius and 0 from the edge circle outward,
                         // so the corners, at radial up to about 1.41, are always transparent.
                         // Perlin noise then scales it between 0.72 and 1.0.
-                        float soft = 1.0f - Mathf.SmoothStep(0.34f, 1.0f, radial);
+                        float soft = 1.0f - Mathf.SmoothStep(0.0f, 1.0f, Mathf.InverseLerp(0.34f, 1.0f, radial));
                         float noise = Mathf.PerlinNoise(u * 11.5f + 0.37f, v * 11.5f + 0.19f);
                         alpha = Mathf.Clamp01(soft * Mathf.Lerp(0.72f, 1.0f, noise));
                     }

@@ -277,9 +277,10 @@ namespace FanRunnerTestClone
                 }
             }
 
+            GameObject root = null;
             try
             {
-                GameObject root = RuntimeObjModel.Load(_objPath, null, delegate(string message)
+                root = RuntimeObjModel.Load(_objPath, null, delegate(string message)
                 {
                     Debug.LogWarning("[CreeperRunner] TNT model: " + message);
                 });
@@ -301,6 +302,8 @@ namespace FanRunnerTestClone
             }
             catch (Exception ex)
             {
+                if (root != null)
+                    UnityEngine.Object.Destroy(root);
                 Debug.LogError("[CreeperRunner] Could not load TNT drop visual; vanilla Creeper essence remains active. " + ex);
             }
         }

@@ -193,7 +193,9 @@ namespace FanRunnerTestClone
             {
                 // Fitting runs in world space before reparenting and only on the first bind. It
                 // multiplies the current scale, so repeating it on a reused clone would compound
-                // the scale.
+                // the scale. A spawn notice or the end of the grace period hid the custom
+                // renderers, and only enabled ones are measured, so they are shown first.
+                SetCustomRenderersVisible(true);
                 colliderFitOk = TryAlignToNativeColliders();
                 if (!colliderFitOk)
                 {

@@ -268,8 +268,8 @@ namespace FanRunnerTestClone
                 bool changed = changedAnyMaterial;
                 changed |= RecolorEmissionProperty(renderer, material, materialIndex, EmissionColorId, "_EmissionColor");
                 changed |= RecolorEmissionProperty(renderer, material, materialIndex, EmissiveColorId, "_EmissiveColor");
-                changed |= RecolorNamedEffectColor(renderer, material, materialIndex, ColorId, "_Color");
-                changed |= RecolorNamedEffectColor(renderer, material, materialIndex, BaseColorId, "_BaseColor");
+                changed |= namedEffect && RecolorNamedEffectColor(renderer, material, materialIndex, ColorId, "_Color");
+                changed |= namedEffect && RecolorNamedEffectColor(renderer, material, materialIndex, BaseColorId, "_BaseColor");
 
                 // Writes the block back only when a property changed, leaving untouched slots
                 // without overrides.

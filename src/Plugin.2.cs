@@ -519,7 +519,8 @@ namespace FanRunnerTestClone
 
         private bool TryPatchHuntsmanDamageFlash(Type enemyHealthType)
         {
-            // Any later call returns here, so EnemyHealth methods are never patched twice.
+            // Any call after a successful one returns here, so EnemyHealth methods are never
+            // patched twice.
             if (_huntsmanDamageFlashPatchAttempted)
             {
                 return true;
@@ -530,10 +531,6 @@ namespace FanRunnerTestClone
                 Logger.LogWarning("Huntsman red hit-flash hooks were not installed: Harmony or EnemyHealth is unavailable.");
                 return false;
             }
-
-            // Set only after the null checks, so a call made before Harmony or EnemyHealth is
-            // available can be retried.
-            _huntsmanDamageFlashPatchAttempted = true;
 
             MethodInfo prefix = AccessTools.Method(typeof(Plugin), "HuntsmanDamageFlashPrefix");
             MethodInfo postfix = AccessTools.Method(typeof(Plugin), "HuntsmanDamageFlashPostfix");
@@ -601,7 +598,9 @@ namespace FanRunnerTestClone
                 Logger.LogInfo("Installed clone-filtered Huntsman red hit flash: EnemyHealth.Hurt=" + patchedHurt + ", HurtRPC=" + patchedHurtRpc + ". Hurt checks real health loss on host; HurtRPC supplies the multiplayer client-side visual event.");
             }
 
-            return patchedHurt > 0 || patchedHurtRpc > 0;
+            // Set only when a hook went in, so a failed call is retried and never reports success.
+            _huntsmanDamageFlashPatchAttempted = patchedHurt > 0 || patchedHurtRpc > 0;
+            return _huntsmanDamageFlashPatchAttempted;
         }
 
         /// <summary>

@@ -261,9 +261,10 @@ namespace FanRunnerTestClone
                     return;
                 }
             }
+            GameObject visual = null;
             try
             {
-                GameObject visual = RuntimeObjModel.Load(_objPath, null, m => Debug.LogWarning($"[CreeperRunner] bow model: {m}"));
+                visual = RuntimeObjModel.Load(_objPath, null, m => Debug.LogWarning($"[CreeperRunner] bow model: {m}"));
                 visual.name = "Fan_Huntsman_bow_Drop_Visual_Template";
                 // The transform is reset before measuring so the bounds are in the model's own
                 // space. Scaling and centring in ReplaceValuableVisual rely on this.
@@ -285,6 +286,8 @@ namespace FanRunnerTestClone
             }
             catch (Exception ex)
             {
+                if (visual != null)
+                    UnityEngine.Object.Destroy(visual);
                 Debug.LogError("[CreeperRunner] Could not load bow drop visual; vanilla Huntsman essence remains active. " + ex);
             }
         }

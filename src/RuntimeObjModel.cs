@@ -25,7 +25,7 @@ namespace FanRunnerTestClone
         /// null and is rebuilt.
         /// </summary>
         private static readonly Dictionary<string, Material> AnimatedMaterialCache =
-            new Dictionary<string, Material>(StringComparer.OrdinalIgnoreCase);
+            new Dictionary<string, Material>(StringComparer.Ordinal);
 
         /// <summary>
         /// Throws when the file is missing or has no triangles; a partly built root is destroyed

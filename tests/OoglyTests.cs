@@ -79,7 +79,7 @@ namespace FanRunnerTests
         public void TheDragonFollowsTheBodyAndGivesWayToTheStockLookWithoutIt()
         {
             string output = Run("level\nwait 0.5\nkey F6\nclick OOGLY CLONE\nplayer 0 0 -20\nwait 8\nenemies\n"
-                + "remove OOGLY Rigidbody\nwait 0.1\nenemies\n"
+                + "remove OOGLY Rigidbody\nwait 0.1\nenemies\nlook OOGLY\n"
                 + "player 10 0 10\nclick OOGLY CLONE\nremove OOGLY Rigidbody\nwait 3.1\nenemies\nquit\n");
             Assert.Contains("[OoglyDragonVisual] Bound Dragon visual to native Oogly Rigidbody. root=Fan_OoglyClone(Clone)@(0.000, 1.728, 0.000);", output);
             Assert.Contains("Rigidbody=Rigidbody@(0.000, 1.728, 0.000); visual=(0.000, 1.728, 0.000); visualParent=Rigidbody", output);
@@ -89,6 +89,8 @@ namespace FanRunnerTests
             Assert.EndsWith("drawn: AnimatedMeshPart_0_Dragon_Dragon", After(output, "enemies").TrimEnd());
             // The body lost: the copy's own stock renderers come back at once.
             Assert.EndsWith("drawn: Body, Head", After(output, "enemies", 2).TrimEnd());
+            // The stock body is no effect: it keeps its own green under the violet tint.
+            Assert.Matches(@"Body at .*\n\s+colour\[0\] 0\.20 0\.80 0\.20", After(output, "look OOGLY"));
             // A body missing from the start: 180 frames of tries, then the stock look.
             Assert.Contains("[OoglyDragonVisual] Native Rigidbody was not ready after 180 frames. The stock Oogly visual remains visible; custom visual binding will continue retrying. Enemy spawn and native movement are untouched. root=Fan_OoglyClone(Clone)@(10.000, 1.728, 10.000)", output);
             Assert.Equal(2, Count(After(output, "enemies", 3), "drawn: Body, Head"));
