@@ -654,10 +654,10 @@ namespace FanRunnerTestClone
 
             // The avatar's own playerHealth member is preferred over a component search. The child
             // search includes inactive children.
-            Component normalMethodResult = ReadMember(avatar, "playerHealth") as Component;
-            if (normalMethodResult != null)
+            Component memberHealth = ReadMember(avatar, "playerHealth") as Component;
+            if (memberHealth != null)
             {
-                return normalMethodResult;
+                return memberHealth;
             }
 
             Component result = avatar.GetComponent(playerHealthType);
@@ -751,7 +751,6 @@ namespace FanRunnerTestClone
 
                 object[] arguments = new object[parameters.Length];
                 arguments[0] = damage;
-                int assignableParameterCount = parameters.Length;
                 bool allAssignable = true;
                 for (int parameterIndex = 1; parameterIndex < parameters.Length; parameterIndex++)
                 {
@@ -789,17 +788,16 @@ namespace FanRunnerTestClone
                     }
                 }
 
-                // assignableParameterCount always equals the parameter count, so this keeps the
-                // overload with the fewest parameters. On a tie, the first one returned by
-                // reflection wins.
-                if (!allAssignable || assignableParameterCount >= bestParameterCount)
+                // Keeps the overload with the fewest parameters. On a tie, the first one returned
+                // by reflection wins.
+                if (!allAssignable || parameters.Length >= bestParameterCount)
                 {
                     continue;
                 }
 
                 bestMethod = candidate;
                 bestArguments = arguments;
-                bestParameterCount = assignableParameterCount;
+                bestParameterCount = parameters.Length;
             }
 
             if (bestMethod == null)
@@ -2114,8 +2112,8 @@ namespace FanRunnerTestClone
         {
             // Reflection wraps the callee's exception in TargetInvocationException, so the logs
             // show the inner one.
-            TargetInvocationException target = exception as TargetInvocationException;
-            return target != null && target.InnerException != null ? target.InnerException : exception;
+            TargetInvocationException invocationException = exception as TargetInvocationException;
+            return invocationException != null && invocationException.InnerException != null ? invocationException.InnerException : exception;
         }
     }
 }

@@ -917,11 +917,11 @@ internal sealed class OoglyCaptureMinigameController : MonoBehaviour
 
     private static string Unwrap(Exception exception)
     {
-        TargetInvocationException targetException = exception as TargetInvocationException;
+        TargetInvocationException invocationException = exception as TargetInvocationException;
         // Exceptions from reflected calls arrive wrapped, so the inner exception is logged when
         // there is one.
-        return targetException != null && targetException.InnerException != null
-            ? targetException.InnerException.ToString()
+        return invocationException != null && invocationException.InnerException != null
+            ? invocationException.InnerException.ToString()
             : exception.ToString();
     }
 

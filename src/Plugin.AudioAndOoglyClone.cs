@@ -75,8 +75,8 @@ namespace FanRunnerTestClone
         {
             // Reflection Invoke wraps the real exception in a TargetInvocationException, so the
             // inner exception is reported when there is one.
-            TargetInvocationException tie = exception as TargetInvocationException;
-            return tie != null && tie.InnerException != null ? tie.InnerException.ToString() : exception.ToString();
+            TargetInvocationException invocationException = exception as TargetInvocationException;
+            return invocationException != null && invocationException.InnerException != null ? invocationException.InnerException.ToString() : exception.ToString();
         }
 
         private void InstallMobAudioPlaybackHooks()
