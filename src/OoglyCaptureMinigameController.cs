@@ -521,11 +521,10 @@ internal sealed class OoglyCaptureMinigameController : MonoBehaviour
         }
 
         object enemy = ReadMember(_oogly, "enemy");
-        object enemyParent = ReadMember(enemy, "EnemyParent");
-        Component enemyComponent = enemyParent as Component;
-        if (enemyComponent != null)
+        Component enemyParent = ReadMember(enemy, "EnemyParent") as Component;
+        if (enemyParent != null)
         {
-            InvokeFloatArgument(enemyComponent, "SpawnedTimerPause", 1f);
+            InvokeFloatArgument(enemyParent, "SpawnedTimerPause", 1f);
         }
     }
 

@@ -383,13 +383,13 @@ namespace FanRunnerTestClone
                 return rb;
             }
 
-            Component physGrabComponent = physGrabRb as Component;
-            if (physGrabComponent != null)
+            Component physGrabRbComponent = physGrabRb as Component;
+            if (physGrabRbComponent != null)
             {
-                rb = physGrabComponent.GetComponent<Rigidbody>();
+                rb = physGrabRbComponent.GetComponent<Rigidbody>();
                 if (rb == null)
                 {
-                    rb = physGrabComponent.GetComponentInChildren<Rigidbody>(true);
+                    rb = physGrabRbComponent.GetComponentInChildren<Rigidbody>(true);
                 }
 
                 if (rb != null)
@@ -409,13 +409,13 @@ namespace FanRunnerTestClone
                 return rb;
             }
 
-            Component physGrabTransformSource = physGrabObject as Component;
-            if (physGrabTransformSource != null)
+            Component physGrabComponent = physGrabObject as Component;
+            if (physGrabComponent != null)
             {
-                rb = physGrabTransformSource.GetComponent<Rigidbody>();
+                rb = physGrabComponent.GetComponent<Rigidbody>();
                 if (rb == null)
                 {
-                    rb = physGrabTransformSource.GetComponentInChildren<Rigidbody>(true);
+                    rb = physGrabComponent.GetComponentInChildren<Rigidbody>(true);
                 }
 
                 if (rb != null)
@@ -566,7 +566,7 @@ namespace FanRunnerTestClone
             MemberInfo[] members;
             try
             {
-                members = _ooglyController.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                members = _ooglyController.GetType().GetMembers(Flags);
             }
             catch
             {

@@ -242,7 +242,6 @@ namespace FanRunnerTestClone
 
         private bool RecolorRendererEmission(Renderer renderer)
         {
-            bool changedAnyMaterial = false;
             // Only property blocks are written, so materials shared with objects outside this
             // hierarchy keep their colors.
             Material[] materials = renderer.sharedMaterials;
@@ -265,7 +264,7 @@ namespace FanRunnerTestClone
                 // Starts from the slot's existing overrides so earlier values on other properties
                 // survive.
                 renderer.GetPropertyBlock(_propertyBlock, materialIndex);
-                bool changed = changedAnyMaterial;
+                bool changed = false;
                 changed |= RecolorEmissionProperty(renderer, material, materialIndex, EmissionColorId, "_EmissionColor");
                 changed |= RecolorEmissionProperty(renderer, material, materialIndex, EmissiveColorId, "_EmissiveColor");
                 changed |= namedEffect && RecolorNamedEffectColor(renderer, material, materialIndex, ColorId, "_Color");
