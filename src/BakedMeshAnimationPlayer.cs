@@ -252,15 +252,15 @@ namespace FanRunnerTestClone
                 );
             }
 
-            string fullTemplateAnimation = Path.GetFullPath(animationPath);
-            string fullTemplateObj = Path.GetFullPath(objPath);
+            string fullAnimationPath = Path.GetFullPath(animationPath);
+            string fullObjPath = Path.GetFullPath(objPath);
             if (!string.Equals(
-                    fullTemplateAnimation,
+                    fullAnimationPath,
                     WitchTemplateAnimationPath,
                     StringComparison.OrdinalIgnoreCase
                 ) ||
                 !string.Equals(
-                    fullTemplateObj,
+                    fullObjPath,
                     WitchTemplateObjPath,
                     StringComparison.OrdinalIgnoreCase
                 ))
@@ -508,14 +508,14 @@ namespace FanRunnerTestClone
         {
             get
             {
-                ClipData fuse;
-                if (!_clips.TryGetValue(_attackClipName, out fuse))
+                ClipData attackClip;
+                if (!_clips.TryGetValue(_attackClipName, out attackClip))
                 {
                     return 0.5f;
                 }
                 // Duration spans the frame intervals, e.g. 31 frames at 30 fps gives 1.0 s. A
                 // missing clip reports 0.5 s, and 0.02 s is the floor.
-                return Mathf.Max(0.02f, (fuse.FrameCount - 1) / Mathf.Max(1.0f, fuse.FramesPerSecond));
+                return Mathf.Max(0.02f, (attackClip.FrameCount - 1) / Mathf.Max(1.0f, attackClip.FramesPerSecond));
             }
         }
 
@@ -578,9 +578,9 @@ namespace FanRunnerTestClone
             _runnerPlanarSpeed = 0.0f;
         }
 
-        public void SetStandaloneMovementDriven(bool enabled)
+        public void SetStandaloneMovementDriven(bool movementDriven)
         {
-            _standaloneMovementDriven = enabled;
+            _standaloneMovementDriven = movementDriven;
             // Re-anchor the movement sample so the first application cannot be
             // mistaken for the previous step's speed.
             _hasLastRunnerPosition = _movementTransform != null;
@@ -896,13 +896,13 @@ namespace FanRunnerTestClone
 
             // Movement counts if the state reports it or if observed speed exceeds 0.08. Running
             // states advance the clip 1.3 times faster.
-            bool liveTriggerRun = IsRunningState(controllerState);
-            bool liveTriggerMovement = IsMovingState(controllerState);
+            bool stateIsRunning = IsRunningState(controllerState);
+            bool stateIsMoving = IsMovingState(controllerState);
             // Use the directly observed transform displacement as a fallback
             // when the controller state does not report movement.
             bool observedMovement = _runnerPlanarSpeed > 0.08f;
             bool effectiveMovement =
-                liveTriggerRun || liveTriggerMovement || observedMovement;
+                stateIsRunning || stateIsMoving || observedMovement;
 
             SelectClip(_walkClipName, true, false);
             if (!effectiveMovement)
@@ -910,7 +910,7 @@ namespace FanRunnerTestClone
                 ApplyFrame(0, 0.0f);
                 return;
             }
-            Advance(Time.deltaTime * (liveTriggerRun ? 1.3f : 1.0f));
+            Advance(Time.deltaTime * (stateIsRunning ? 1.3f : 1.0f));
         }
 
         /// <summary>
@@ -1575,7 +1575,7 @@ namespace FanRunnerTestClone
             ApplyFrame(frameA, _framePosition - frameA, frameB);
         }
 
-        // Compatibility overload used only for explicit static poses.
+        // Two-argument form for explicit static poses; frameB follows from the current clip.
         private void ApplyFrame(int frameA, float blend)
         {
             int frameB = _currentClip.Loop
