@@ -225,31 +225,31 @@ namespace FanRunnerTestClone
                     throw new InvalidDataException("WAV chunk is too large.");
 
                 int size = (int)size32;
-                int data = offset + 8;
+                int chunkDataOffset = offset + 8;
                 // The sum is done in long so a large size cannot overflow int and slip past the
                 // bounds check.
-                if (data < 0 || size < 0 || (long)data + size > bytes.Length)
+                if (chunkDataOffset < 0 || size < 0 || (long)chunkDataOffset + size > bytes.Length)
                     throw new InvalidDataException("WAV chunk extends beyond the file.");
 
                 if (id == "fmt ")
                 {
                     // Bits per sample sits at byte 14 of fmt, so at least 16 bytes are needed.
                     if (size < 16) throw new InvalidDataException("WAV fmt chunk is too short.");
-                    audioFormat = BitConverter.ToUInt16(bytes, data);
-                    channels = BitConverter.ToUInt16(bytes, data + 2);
-                    sampleRate = BitConverter.ToInt32(bytes, data + 4);
-                    bitsPerSample = BitConverter.ToUInt16(bytes, data + 14);
+                    audioFormat = BitConverter.ToUInt16(bytes, chunkDataOffset);
+                    channels = BitConverter.ToUInt16(bytes, chunkDataOffset + 2);
+                    sampleRate = BitConverter.ToInt32(bytes, chunkDataOffset + 4);
+                    bitsPerSample = BitConverter.ToUInt16(bytes, chunkDataOffset + 14);
                 }
                 else if (id == "data")
                 {
-                    dataOffset = data;
+                    dataOffset = chunkDataOffset;
                     dataSize = size;
                 }
 
                 // RIFF chunks are padded to an even length, so an odd size skips one pad byte. For
                 // example, a chunk at offset 12 with size 3 has its data at 20, and the next chunk
                 // starts at 24.
-                offset = data + size + (size & 1);
+                offset = chunkDataOffset + size + (size & 1);
             }
 
             // Only uncompressed PCM (format 1), 16-bit, mono or stereo, at 8000 Hz or more is
@@ -263,10 +263,9 @@ namespace FanRunnerTestClone
             if (sampleFrames <= 0) return null;
 
             float[] samples = new float[sampleFrames * channels];
-            int reader = dataOffset;
             for (int i = 0; i < samples.Length; i++)
             {
-                short pcm = BitConverter.ToInt16(bytes, reader + i * 2);
+                short pcm = BitConverter.ToInt16(bytes, dataOffset + i * 2);
                 // Dividing by 32768 maps -32768..32767 onto -1.0..about 0.99997.
                 samples[i] = pcm / 32768f;
             }

@@ -118,8 +118,8 @@ namespace FanRunnerTestClone
 
             try
             {
-                Transform pt = localPlayer.transform;
-                Vector3 forward = pt.forward;
+                Transform playerTransform = localPlayer.transform;
+                Vector3 forward = playerTransform.forward;
                 // Flatten the facing so the spawn point stays level when the player looks up or
                 // down.
                 forward.y = 0f;
@@ -136,7 +136,7 @@ namespace FanRunnerTestClone
                 // pitch was.
                 forward.Normalize();
 
-                Vector3 spawnPosition = pt.position + forward * 3.0f + Vector3.up * 0.15f;
+                Vector3 spawnPosition = playerTransform.position + forward * 3.0f + Vector3.up * 0.15f;
                 Quaternion spawnRotation = Quaternion.LookRotation(forward, Vector3.up);
 
                 bool spawnSucceeded = SpawnRegisteredClone(spawnPosition, spawnRotation, "admin menu");
@@ -185,8 +185,8 @@ namespace FanRunnerTestClone
 
             try
             {
-                Transform pt = localPlayer.transform;
-                Vector3 forward = pt.forward;
+                Transform playerTransform = localPlayer.transform;
+                Vector3 forward = playerTransform.forward;
                 forward.y = 0f;
 
                 if (forward.sqrMagnitude < 0.001f)
@@ -197,7 +197,7 @@ namespace FanRunnerTestClone
                 forward.Normalize();
                 // The Huntsman spawns 3.5 units ahead instead of the runner's 3.0, plus the same
                 // 0.15 lift.
-                Vector3 spawnPosition = pt.position + forward * 3.5f + Vector3.up * 0.15f;
+                Vector3 spawnPosition = playerTransform.position + forward * 3.5f + Vector3.up * 0.15f;
                 Quaternion spawnRotation = Quaternion.LookRotation(forward, Vector3.up);
 
                 bool spawned = SpawnRegisteredEnemy(_huntsmanSetup, _huntsmanSpawnEnemyMethod, "HUNTSMAN CLONE", spawnPosition, spawnRotation, "admin menu", false);

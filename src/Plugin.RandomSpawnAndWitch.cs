@@ -52,8 +52,7 @@ namespace FanRunnerTestClone
             // Clearing the flag together with the spawn method takes Oogly out of the ready
             // choices until it is built again.
             _ooglyRegistered = false;
-            UnityEngine.Object setupObject = _ooglyCloneSetup as UnityEngine.Object;
-            if (_ooglyCloneSetup is UnityEngine.Object) UnityEngine.Object.Destroy(setupObject);
+            if (_ooglyCloneSetup is UnityEngine.Object setupObject) UnityEngine.Object.Destroy(setupObject);
             _ooglyCloneSetup = null;
             _ooglySpawnEnemyMethod = null;
             if (_ooglyPrefabHolder != null) UnityEngine.Object.Destroy(_ooglyPrefabHolder);
@@ -365,12 +364,12 @@ namespace FanRunnerTestClone
 
             try
             {
-                Transform pt = localPlayer.transform;
-                Vector3 forward = pt.forward;
+                Transform playerTransform = localPlayer.transform;
+                Vector3 forward = playerTransform.forward;
                 forward.y = 0f;
                 if (forward.sqrMagnitude < 0.001f) forward = Vector3.forward;
                 forward.Normalize();
-                Vector3 spawnPosition = pt.position + forward * 3.0f + Vector3.up * 0.15f;
+                Vector3 spawnPosition = playerTransform.position + forward * 3.0f + Vector3.up * 0.15f;
                 Quaternion spawnRotation = Quaternion.LookRotation(forward, Vector3.up);
 
                 if (!SpawnRegisteredEnemy(_witchSetup, _witchSpawnEnemyMethod, "MINECRAFT WITCH", spawnPosition, spawnRotation, "admin menu", false))
@@ -472,11 +471,11 @@ namespace FanRunnerTestClone
             }
             // The current setup fields are collected even if they never made it into the
             // registration list, so unlinked clones are destroyed too.
-            UnityEngine.Object fiendAssetRef = _cloneSetup as UnityEngine.Object;
+            UnityEngine.Object creeperAssetRef = _cloneSetup as UnityEngine.Object;
             UnityEngine.Object huntsmanAssetRef = _huntsmanSetup as UnityEngine.Object;
             UnityEngine.Object ooglyAssetRef = _ooglyCloneSetup as UnityEngine.Object;
-            if (fiendAssetRef != null && !sessionCloneAssets.Contains(fiendAssetRef))
-                sessionCloneAssets.Add(fiendAssetRef);
+            if (creeperAssetRef != null && !sessionCloneAssets.Contains(creeperAssetRef))
+                sessionCloneAssets.Add(creeperAssetRef);
             if (huntsmanAssetRef != null && !sessionCloneAssets.Contains(huntsmanAssetRef))
                 sessionCloneAssets.Add(huntsmanAssetRef);
             if (ooglyAssetRef != null && !sessionCloneAssets.Contains(ooglyAssetRef))
@@ -530,8 +529,8 @@ namespace FanRunnerTestClone
             Type directorType = FindLoadedType("EnemyDirector");
             if (directorType == null) return;
 
-            MethodInfo postfix = typeof(Plugin).GetMethod("EnemyDirectorPickEnemiesPrefix", BindingFlags.NonPublic | BindingFlags.Static);
-            if (postfix == null) return;
+            MethodInfo prefix = typeof(Plugin).GetMethod("EnemyDirectorPickEnemiesPrefix", BindingFlags.NonPublic | BindingFlags.Static);
+            if (prefix == null) return;
 
             MethodInfo[] methods = directorType.GetMethods(InstanceFlags);
             int patched = 0;
@@ -547,7 +546,7 @@ namespace FanRunnerTestClone
                 {
                     // Applied as a Harmony prefix, so registration and pool cleanup run before the
                     // director picks its enemies.
-                    _harmony.Patch(method, prefix: new HarmonyMethod(postfix));
+                    _harmony.Patch(method, prefix: new HarmonyMethod(prefix));
                     patched++;
                 }
                 catch (Exception exception)

@@ -359,9 +359,8 @@ namespace FanRunnerTestClone
             string texturePath = null;
             if (info != null && !string.IsNullOrEmpty(info.DiffuseTexture))
             {
-                string relative = info.DiffuseTexture;
                 // map_Kd paths resolve against the OBJ's directory.
-                string combined = Path.Combine(directory, relative);
+                string combined = Path.Combine(directory, info.DiffuseTexture);
                 if (File.Exists(combined))
                 {
                     texturePath = combined;
@@ -444,11 +443,11 @@ namespace FanRunnerTestClone
                 }
                 else if (current != null && keyword == "Kd")
                 {
-                    string[] c = value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                    if (c.Length >= 3)
+                    string[] rgb = value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (rgb.Length >= 3)
                     {
                         // Kd keeps the opacity already read, so d and Kd work in either order.
-                        current.Diffuse = new Color(ParseFloat(c[0]), ParseFloat(c[1]), ParseFloat(c[2]), current.Opacity);
+                        current.Diffuse = new Color(ParseFloat(rgb[0]), ParseFloat(rgb[1]), ParseFloat(rgb[2]), current.Opacity);
                     }
                 }
                 else if (current != null && keyword == "d")

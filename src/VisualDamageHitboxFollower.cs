@@ -37,15 +37,15 @@ namespace FanRunnerTestClone
             transform.position = _source.TransformPoint(_localCenter);
             transform.rotation = _source.rotation;
             Vector3 sourceScale = _source.lossyScale;
-            Vector3 localScale = transform.lossyScale;
+            Vector3 ownScale = transform.lossyScale;
             _box.center = Vector3.zero;
             // Dividing by this object's own lossy scale keeps the box's world size equal to
             // localSize in source space. For example, source scale 2 and own scale 0.5 give
             // localSize × 4. The 0.0001 floor avoids division by zero.
             _box.size = new Vector3(
-                _localSize.x * Mathf.Abs(sourceScale.x) / Mathf.Max(0.0001f, Mathf.Abs(localScale.x)),
-                _localSize.y * Mathf.Abs(sourceScale.y) / Mathf.Max(0.0001f, Mathf.Abs(localScale.y)),
-                _localSize.z * Mathf.Abs(sourceScale.z) / Mathf.Max(0.0001f, Mathf.Abs(localScale.z)));
+                _localSize.x * Mathf.Abs(sourceScale.x) / Mathf.Max(0.0001f, Mathf.Abs(ownScale.x)),
+                _localSize.y * Mathf.Abs(sourceScale.y) / Mathf.Max(0.0001f, Mathf.Abs(ownScale.y)),
+                _localSize.z * Mathf.Abs(sourceScale.z) / Mathf.Max(0.0001f, Mathf.Abs(ownScale.z)));
         }
     }
 }
