@@ -203,11 +203,11 @@ namespace FanRunnerTestClone
             ByRunnerId[_runnerId] = this;
 
             // Rebind the baked animator to the reused Runner and reset its fuse.
-            BakedMeshAnimationPlayer animator = GetComponent<BakedMeshAnimationPlayer>();
-            if (animator != null)
+            BakedMeshAnimationPlayer animationPlayer = GetComponent<BakedMeshAnimationPlayer>();
+            if (animationPlayer != null)
             {
-                animator.BindRunner(runner);
-                animator.ResetFuse();
+                animationPlayer.BindRunner(runner);
+                animationPlayer.ResetFuse();
             }
 
             Debug.Log("[RunnerTestClone] Fall follower reset for reused Runner spawn. Visual reattached; fall state cleared; Runner=" + _runnerTransform.name + "; physics=" + _physicsTransform.name + ".");
@@ -375,30 +375,30 @@ namespace FanRunnerTestClone
         /// </summary>
         private Transform ResolvePhysicsTransform(Component enemyComponent)
         {
-            Component rigidbody = ReadMember(enemyComponent, "Rigidbody") as Component;
-            if (rigidbody == null)
+            Component enemyRigidbody = ReadMember(enemyComponent, "Rigidbody") as Component;
+            if (enemyRigidbody == null)
             {
                 Type rigidbodyType = FindLoadedType("EnemyRigidbody");
                 if (rigidbodyType != null)
                 {
-                    rigidbody = FindComponentInParents(_runnerTransform, rigidbodyType);
+                    enemyRigidbody = FindComponentInParents(_runnerTransform, rigidbodyType);
                 }
             }
 
-            if (rigidbody == null)
+            if (enemyRigidbody == null)
             {
                 return null;
             }
 
-            object physGrabObject = ReadMember(rigidbody, "physGrabObject");
-            object propertyRigidbody = ReadMember(physGrabObject, "rb");
-            Rigidbody unityRigidbody = propertyRigidbody as Rigidbody;
+            object physGrabObject = ReadMember(enemyRigidbody, "physGrabObject");
+            object physRigidbody = ReadMember(physGrabObject, "rb");
+            Rigidbody unityRigidbody = physRigidbody as Rigidbody;
             if (unityRigidbody != null)
             {
                 return unityRigidbody.transform;
             }
 
-            Component componentRigidbody = propertyRigidbody as Component;
+            Component componentRigidbody = physRigidbody as Component;
             if (componentRigidbody != null)
             {
                 return componentRigidbody.transform;
@@ -410,7 +410,7 @@ namespace FanRunnerTestClone
                 return physGrabComponent.transform;
             }
 
-            return rigidbody.transform;
+            return enemyRigidbody.transform;
         }
 
         /// <summary>

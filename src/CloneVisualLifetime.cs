@@ -245,8 +245,7 @@ namespace FanRunnerTestClone
                     // so that source can never trigger terminal hiding.
                     _runnerStateField = candidate.GetType().GetField("currentState", Flags);
 
-                    object enemyObject = ReadMember(candidate, "enemy");
-                    _enemy = enemyObject as Component;
+                    _enemy = ReadMember(candidate, "enemy") as Component;
                     _enemyStateField = _enemy != null
                         ? _enemy.GetType().GetField("CurrentState", Flags)
                         : null;

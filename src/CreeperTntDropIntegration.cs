@@ -178,10 +178,10 @@ namespace FanRunnerTestClone
                 return;
 
             int runnerId = runner.GetInstanceID();
-            float recordedAt;
+            float recentExpires;
             // A repeat notice for the same runner inside its window is ignored, so one death
             // creates one entry.
-            if (RecentRunnerDeaths.TryGetValue(runnerId, out recordedAt) && Time.unscaledTime <= recordedAt)
+            if (RecentRunnerDeaths.TryGetValue(runnerId, out recentExpires) && Time.unscaledTime <= recentExpires)
                 return;
             RecentRunnerDeaths[runnerId] = Time.unscaledTime + PendingLifetime + 1f;
 

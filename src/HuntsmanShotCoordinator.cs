@@ -125,33 +125,33 @@ namespace FanRunnerTestClone
                     : Vector3.forward;
 
                 Vector3 visualDirection = direction;
-                bool cloneTargetAccepted = false;
+                bool targetAccepted = false;
                 Vector3 targetImpactPoint = Vector3.zero;
-                float cloneTargetDistance = 0f;
-                float cloneTargetAlignment = 0f;
+                float targetDistance = 0f;
+                float targetAlignment = 0f;
                 if (hasShotTarget)
                 {
                     // Aim at the shot target when it lies at a plausible
                     // distance and roughly in front of the muzzle.
                     Vector3 targetOffset = shotTarget - muzzle.position;
-                    cloneTargetDistance = targetOffset.magnitude;
+                    targetDistance = targetOffset.magnitude;
                     // Accepted only between 0.20 and 80 units and within about 69.5° of muzzle
                     // forward, a dot above 0.35. A target 10 units away at 60° gives a dot of 0.5
                     // and is used.
-                    if (cloneTargetDistance > 0.20f && cloneTargetDistance < 80f)
+                    if (targetDistance > 0.20f && targetDistance < 80f)
                     {
-                        Vector3 cloneShotDirection = targetOffset / cloneTargetDistance;
-                        cloneTargetAlignment = Vector3.Dot(cloneShotDirection, direction);
-                        if (cloneTargetAlignment > 0.35f)
+                        Vector3 targetDirection = targetOffset / targetDistance;
+                        targetAlignment = Vector3.Dot(targetDirection, direction);
+                        if (targetAlignment > 0.35f)
                         {
-                            visualDirection = cloneShotDirection;
-                            cloneTargetAccepted = true;
+                            visualDirection = targetDirection;
+                            targetAccepted = true;
                             targetImpactPoint = shotTarget;
                         }
                     }
                 }
 
-                if (!cloneTargetAccepted && aim != null)
+                if (!targetAccepted && aim != null)
                 {
                     // Otherwise prefer the aim transform's forward when it
                     // roughly agrees with the muzzle.
@@ -170,9 +170,9 @@ namespace FanRunnerTestClone
                     "; aim.position=" + (aim != null ? aim.position.ToString("F2") : "<missing>") +
                     "; aim.forward=" + (aim != null ? aim.forward.ToString("F2") : "<missing>") +
                     "; ShootRPC world target=" + targetDiagnostics +
-                    "; targetAccepted=" + cloneTargetAccepted +
-                    "; targetDistance=" + cloneTargetDistance.ToString("F2") +
-                    "; targetAlignment=" + cloneTargetAlignment.ToString("F2") +
+                    "; targetAccepted=" + targetAccepted +
+                    "; targetDistance=" + targetDistance.ToString("F2") +
+                    "; targetAlignment=" + targetAlignment.ToString("F2") +
                     "; arrow direction=" + visualDirection.ToString("F2") +
                     "; dot(direction,muzzle.forward)=" + Vector3.Dot(visualDirection, direction).ToString("F2") + ".");
 
@@ -188,7 +188,7 @@ namespace FanRunnerTestClone
                     muzzle,
                     visualDirection,
                     rootParent,
-                    cloneTargetAccepted,
+                    targetAccepted,
                     targetImpactPoint))
                 {
                     Debug.LogWarning(

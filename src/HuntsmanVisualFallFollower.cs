@@ -738,38 +738,38 @@ namespace FanRunnerTestClone
         /// </summary>
         private Rigidbody ResolvePhysicsBody(Component enemyComponent)
         {
-            Component directFields = ReadMember(enemyComponent, "Rigidbody") as Component;
-            if (directFields == null)
+            Component enemyRigidbody = ReadMember(enemyComponent, "Rigidbody") as Component;
+            if (enemyRigidbody == null)
             {
                 // Fall back to searching for an EnemyRigidbody near the controller or under the root.
                 Type rigidbodyType = FindLoadedType("EnemyRigidbody");
                 if (rigidbodyType != null)
                 {
-                    directFields = _hunterController != null ? _hunterController.GetComponentInChildren(rigidbodyType, true) : null;
-                    if (directFields == null && _hunterController != null)
+                    enemyRigidbody = _hunterController != null ? _hunterController.GetComponentInChildren(rigidbodyType, true) : null;
+                    if (enemyRigidbody == null && _hunterController != null)
                     {
-                        directFields = FindComponentInParents(_hunterController.transform, rigidbodyType);
+                        enemyRigidbody = FindComponentInParents(_hunterController.transform, rigidbodyType);
                     }
-                    if (directFields == null)
+                    if (enemyRigidbody == null)
                     {
                         Transform root = transform.root;
-                        directFields = root != null ? root.GetComponentInChildren(rigidbodyType, true) : null;
+                        enemyRigidbody = root != null ? root.GetComponentInChildren(rigidbodyType, true) : null;
                     }
                 }
             }
 
-            if (directFields == null)
+            if (enemyRigidbody == null)
             {
                 return null;
             }
 
-            Rigidbody body = ReadMember(directFields, "rb") as Rigidbody;
+            Rigidbody body = ReadMember(enemyRigidbody, "rb") as Rigidbody;
             if (body != null)
             {
                 return body;
             }
 
-            object physGrabObject = ReadMember(directFields, "physGrabObject");
+            object physGrabObject = ReadMember(enemyRigidbody, "physGrabObject");
             object physRigidbody = ReadMember(physGrabObject, "rb");
             body = physRigidbody as Rigidbody;
             if (body != null)
@@ -791,10 +791,10 @@ namespace FanRunnerTestClone
                 }
             }
 
-            body = directFields.GetComponent<Rigidbody>();
+            body = enemyRigidbody.GetComponent<Rigidbody>();
             if (body == null)
             {
-                body = directFields.GetComponentInChildren<Rigidbody>(true);
+                body = enemyRigidbody.GetComponentInChildren<Rigidbody>(true);
             }
             if (body != null)
             {
