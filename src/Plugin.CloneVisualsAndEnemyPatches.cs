@@ -155,7 +155,7 @@ namespace FanRunnerTestClone
 
                 Logger.LogInfo("Bound Creeper visual in EnemyRunner-local space. Verified yaw correction=" + _modelYawCorrection.Value.ToString("F1") + " degrees.");
 
-                var enemyComponentForFallFollow = GetEnemyComponent(clone);
+                var enemyComponent = GetEnemyComponent(clone);
 
                 if (customModel.GetComponent<CloneVisualFallFollower>() == null)
                 {
@@ -165,9 +165,9 @@ namespace FanRunnerTestClone
 
                 // The proxy is sized from the custom bounds. Registering it with
                 // CloneVisualLifetime ties the collider to the visual it was built for.
-                if (hasCustomBounds && enemyComponentForFallFollow != null)
+                if (hasCustomBounds && enemyComponent != null)
                 {
-                    var damageProxy = CreateVisualDamageProxy(clone, enemyComponentForFallFollow, customModel.transform, customBounds);
+                    var damageProxy = CreateVisualDamageProxy(clone, enemyComponent, customModel.transform, customBounds);
                     if (damageProxy != null)
                     {
                         customModel.GetComponent<CloneVisualLifetime>().RegisterManagedCollider(damageProxy);
@@ -420,7 +420,7 @@ namespace FanRunnerTestClone
 
             try
             {
-                if (!_huntsmanDeathPatchAttempted)
+                if (!_huntsmanDeathPatchInstalled)
                 {
                     var huntsmanDeathPrefix = AccessTools.Method(typeof(Plugin), nameof(HuntsmanOnDeathPrefix));
                     if (huntsmanDeathPrefix == null)
@@ -466,13 +466,13 @@ namespace FanRunnerTestClone
                         huntsmanDeathPatched = true;
                         // The flag is set per successful patch. If a later Patch throws, the
                         // methods already patched are not patched again on retry.
-                        _huntsmanDeathPatchAttempted = true;
+                        _huntsmanDeathPatchInstalled = true;
                         Logger.LogInfo("Installed clone-filtered Huntsman drop tracking on " + method.DeclaringType.FullName + "." + method.Name + " (candidate " + deathMethodLabels[index] + ").");
                     }
 
                     if (huntsmanDeathPatched)
                     {
-                        _huntsmanDeathPatchAttempted = true;
+                        _huntsmanDeathPatchInstalled = true;
                     }
                     else
                     {
@@ -481,14 +481,14 @@ namespace FanRunnerTestClone
                     }
                 }
 
-                if (!_huntsmanSpawnPatchAttempted)
+                if (!_huntsmanSpawnPatchInstalled)
                 {
                     var huntsmanOnSpawn = hunterType != null ? AccessTools.Method(hunterType, "OnSpawn") : null;
                     var huntsmanOnSpawnPostfix = AccessTools.Method(typeof(Plugin), nameof(HuntsmanOnSpawnPostfix));
                     if (huntsmanOnSpawn != null && huntsmanOnSpawnPostfix != null)
                     {
                         _harmony.Patch(huntsmanOnSpawn, postfix: new HarmonyMethod(huntsmanOnSpawnPostfix));
-                        _huntsmanSpawnPatchAttempted = true;
+                        _huntsmanSpawnPatchInstalled = true;
                         Logger.LogInfo("Installed private Huntsman drop-state reset on " + huntsmanOnSpawn.DeclaringType.FullName + ".OnSpawn.");
                     }
                     else
@@ -504,7 +504,7 @@ namespace FanRunnerTestClone
                 Logger.LogWarning("Could not install Huntsman lifecycle hooks; only the missing hook(s) will be retried: " + Unwrap(exception));
             }
 
-            return _huntsmanDeathPatchAttempted && _huntsmanSpawnPatchAttempted && complete;
+            return _huntsmanDeathPatchInstalled && _huntsmanSpawnPatchInstalled && complete;
         }
 
         /// <summary>
@@ -553,7 +553,7 @@ namespace FanRunnerTestClone
         {
             // Unlike the vision patch, this flag is set only after a successful patch, so failures
             // are retried.
-            if (_runnerDeathPatchAttempted)
+            if (_runnerDeathPatchInstalled)
             {
                 return true;
             }
@@ -572,7 +572,7 @@ namespace FanRunnerTestClone
                 // The prefix records the death before native loot runs. The postfix hides the
                 // visual only after the original OnDeath has finished.
                 _harmony.Patch(onDeath, prefix: new HarmonyMethod(runnerDeathPrefix), postfix: new HarmonyMethod(postfix));
-                _runnerDeathPatchAttempted = true;
+                _runnerDeathPatchInstalled = true;
                 Logger.LogInfo("Installed clone-only death tracking before native loot processing and visual cleanup after EnemyRunner.OnDeath.");
                 return true;
             }
@@ -617,7 +617,7 @@ namespace FanRunnerTestClone
         }
         private bool TryPatchRunnerSpawn(Type runnerType)
         {
-            if (_runnerSpawnPatchAttempted)
+            if (_runnerSpawnPatchInstalled)
             {
                 return true;
             }
@@ -633,7 +633,7 @@ namespace FanRunnerTestClone
                 }
 
                 _harmony.Patch(onSpawn, postfix: new HarmonyMethod(postfix));
-                _runnerSpawnPatchAttempted = true;
+                _runnerSpawnPatchInstalled = true;
                 Logger.LogInfo("Installed clone-only visual restore on EnemyRunner.OnSpawn.");
                 return true;
             }
@@ -673,7 +673,7 @@ namespace FanRunnerTestClone
 
         private bool TryPatchRunnerStuckAttack(Type runnerType)
         {
-            if (_stuckAttackPatchAttempted)
+            if (_stuckAttackPatchInstalled)
             {
                 return true;
             }
@@ -689,7 +689,7 @@ namespace FanRunnerTestClone
                 }
 
                 _harmony.Patch(stateStuckAttack, prefix: new HarmonyMethod(runnerAttackPrefix));
-                _stuckAttackPatchAttempted = true;
+                _stuckAttackPatchInstalled = true;
                 Logger.LogInfo("Installed clone-only StateStuckAttack prefix. Normal Runner enemies keep their original melee attack; Creeper clones route this state to the fuse behavior.");
                 return true;
             }

@@ -242,7 +242,7 @@ namespace FanRunnerTestClone
                 {
                     RegisterExistingPlayersWithSpawnedClone(result);
                 }
-                else if (string.Equals(displayName, "HUNTSMAN CLONE", System.StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(displayName, "HUNTSMAN CLONE", StringComparison.OrdinalIgnoreCase))
                 {
                     StartCoroutine(VerifyHuntsmanNativeHearingNextFrame(result));
                 }
@@ -268,13 +268,13 @@ namespace FanRunnerTestClone
                     continue;
                 }
 
-                ParameterInfo[] p = candidates[i].GetParameters();
+                ParameterInfo[] parameters = candidates[i].GetParameters();
 
-                if (p.Length == 4 &&
-                    p[0].ParameterType == setupType &&
-                    p[1].ParameterType == typeof(Vector3) &&
-                    p[2].ParameterType == typeof(Quaternion) &&
-                    p[3].ParameterType == typeof(bool))
+                if (parameters.Length == 4 &&
+                    parameters[0].ParameterType == setupType &&
+                    parameters[1].ParameterType == typeof(Vector3) &&
+                    parameters[2].ParameterType == typeof(Quaternion) &&
+                    parameters[3].ParameterType == typeof(bool))
                 {
                     return candidates[i];
                 }
@@ -305,11 +305,11 @@ namespace FanRunnerTestClone
                 original,
                 out originalBounds);
 
-            string executableDirectory = Path.GetDirectoryName(
+            string pluginDirectory = Path.GetDirectoryName(
                 Assembly.GetExecutingAssembly().Location) ?? string.Empty;
 
             string assetDirectory = Path.Combine(
-                executableDirectory,
+                pluginDirectory,
                 "assets");
 
             string objPath = Path.Combine(
@@ -521,7 +521,7 @@ namespace FanRunnerTestClone
         {
             // Any call after a successful one returns here, so EnemyHealth methods are never
             // patched twice.
-            if (_huntsmanDamageFlashPatchAttempted)
+            if (_huntsmanDamageFlashPatchInstalled)
             {
                 return true;
             }
@@ -599,8 +599,8 @@ namespace FanRunnerTestClone
             }
 
             // Set only when a hook went in, so a failed call is retried and never reports success.
-            _huntsmanDamageFlashPatchAttempted = patchedHurt > 0 || patchedHurtRpc > 0;
-            return _huntsmanDamageFlashPatchAttempted;
+            _huntsmanDamageFlashPatchInstalled = patchedHurt > 0 || patchedHurtRpc > 0;
+            return _huntsmanDamageFlashPatchInstalled;
         }
 
         /// <summary>

@@ -34,9 +34,9 @@ namespace FanRunnerTestClone
         private GameObject _huntsmanPrefabHolder;
         private bool _huntsmanRegistered;
         private bool _huntsmanShootPatchAttempted;
-        private bool _huntsmanDeathPatchAttempted;
-        private bool _huntsmanSpawnPatchAttempted;
-        private bool _huntsmanDamageFlashPatchAttempted;
+        private bool _huntsmanDeathPatchInstalled;
+        private bool _huntsmanSpawnPatchInstalled;
+        private bool _huntsmanDamageFlashPatchInstalled;
         private static MethodInfo _huntsmanShootMethod;
 
         private bool _spawnMenuOpen;
@@ -53,10 +53,10 @@ namespace FanRunnerTestClone
         private bool _movementPatchAttempted;
         private bool _visionPatchAttempted;
         private bool _attackSlashPatchAttempted;
-        private bool _stuckAttackPatchAttempted;
+        private bool _stuckAttackPatchInstalled;
         private bool _outgoingDamagePatchAttempted;
-        private bool _runnerDeathPatchAttempted;
-        private bool _runnerSpawnPatchAttempted;
+        private bool _runnerDeathPatchInstalled;
+        private bool _runnerSpawnPatchInstalled;
 
         private ConfigEntry<float> _modelYawCorrection;
         private ConfigEntry<float> _huntsmanModelYawCorrection;
@@ -191,19 +191,19 @@ namespace FanRunnerTestClone
                 Type runnerType = FindLoadedType("EnemyRunner");
                 if (runnerType != null)
                 {
-                    if (!_runnerDeathPatchAttempted)
+                    if (!_runnerDeathPatchInstalled)
                     {
                         TryPatchRunnerDeath(runnerType);
                     }
-                    if (!_runnerSpawnPatchAttempted)
+                    if (!_runnerSpawnPatchInstalled)
                     {
                         TryPatchRunnerSpawn(runnerType);
                     }
                 }
                 Type hunterType = FindLoadedType("EnemyHunter");
                 // One call covers both Huntsman lifecycle flags. It runs while either the death
-                // patch or the spawn patch is still unattempted.
-                if (hunterType != null && (!_huntsmanDeathPatchAttempted || !_huntsmanSpawnPatchAttempted))
+                // patch or the spawn patch is not yet installed.
+                if (hunterType != null && (!_huntsmanDeathPatchInstalled || !_huntsmanSpawnPatchInstalled))
                 {
                     TryPatchHuntsmanDeath(hunterType);
                 }
