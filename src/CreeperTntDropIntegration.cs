@@ -115,8 +115,8 @@ namespace FanRunnerTestClone
 
                     // Nearest first, so if there are more candidates than expected drops, the
                     // closest ones win.
-                    candidates.Sort((a, b) => DistanceToOrigins(a.transform.position, pending.Origins)
-                        .CompareTo(DistanceToOrigins(b.transform.position, pending.Origins)));
+                    candidates.Sort((a, b) => SqrDistanceToNearestOrigin(a.transform.position, pending.Origins)
+                        .CompareTo(SqrDistanceToNearestOrigin(b.transform.position, pending.Origins)));
 
                     int remaining = expectedNewDrops - pending.ConvertedCount;
                     for (int i = 0; i < candidates.Count && remaining > 0; i++)
@@ -429,7 +429,7 @@ namespace FanRunnerTestClone
         /// Returns the squared distance, which is enough for ordering; with no origins it returns
         /// float.MaxValue.
         /// </summary>
-        private static float DistanceToOrigins(Vector3 position, List<Vector3> origins)
+        private static float SqrDistanceToNearestOrigin(Vector3 position, List<Vector3> origins)
         {
             float best = float.MaxValue;
             for (int i = 0; i < origins.Count; i++)

@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
-using BepInEx;
-using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
-using Random = UnityEngine.Random;
 namespace FanRunnerTestClone
 {
     /// <summary>
@@ -92,12 +86,12 @@ namespace FanRunnerTestClone
             for (int p = Pending.Count - 1; p >= 0; p--)
             {
                 PendingDeath pending = Pending[p];
-                int currentValuable = ReadInt(pending.EnemyHealth, "spawnValuableCurrent");
+                int currentCount = ReadInt(pending.EnemyHealth, "spawnValuableCurrent");
                 // Counts how many drops the enemy has spawned since its death. For example, 2 at
                 // death and 3 now gives 1 expected drop. Max(0) keeps a falling counter from going
                 // negative. If EnemyHealth was not found, both reads return 0, so nothing is
                 // converted and the entry just waits for ExpiresAt.
-                int expectedNewValuables = Mathf.Max(0, currentValuable - pending.InitialSpawnValuableCurrent);
+                int expectedNewValuables = Mathf.Max(0, currentCount - pending.InitialSpawnValuableCurrent);
 
                 if (expectedNewValuables > pending.ConvertedCount)
                 {
@@ -116,7 +110,7 @@ namespace FanRunnerTestClone
                     }
                     // Nearest first, using the smallest squared distance to any origin, so when
                     // more candidates exist than expected drops, the closest ones are converted.
-                    candidates.Sort((a, b) => DistanceToOrigins(a.transform.position, pending.Origins).CompareTo(DistanceToOrigins(b.transform.position, pending.Origins)));
+                    candidates.Sort((a, b) => SqrDistanceToNearestOrigin(a.transform.position, pending.Origins).CompareTo(SqrDistanceToNearestOrigin(b.transform.position, pending.Origins)));
 
                     int remaining = expectedNewValuables - pending.ConvertedCount;
                     for (int i = 0; i < candidates.Count && remaining > 0; i++)
@@ -136,15 +130,15 @@ namespace FanRunnerTestClone
                 // An entry ends early only when every expected drop is converted and 0.65 s have
                 // passed since the first conversion. Otherwise it stays until ExpiresAt, which is
                 // 7 s after the death.
-                bool newDropStopped = expectedNewValuables > 0 && pending.ConvertedCount >= expectedNewValuables &&
+                bool done = expectedNewValuables > 0 && pending.ConvertedCount >= expectedNewValuables &&
                                       pending.FirstDropFoundAt >= 0f && Time.unscaledTime >= pending.FirstDropFoundAt + KeepScanningAfterFirstDrop;
                 bool expired = Time.unscaledTime >= pending.ExpiresAt;
-                if (newDropStopped || expired)
+                if (done || expired)
                 {
                     // A warning is logged only when the entry ends with nothing converted. The
                     // native drop is then left as it was.
                     if (pending.ConvertedCount == 0)
-                        Debug.LogWarning($"[CreeperRunner] No confirmed new Huntsman ValuableObject was converted near the death position (spawnValuableCurrent {pending.InitialSpawnValuableCurrent} -> {currentValuable}); vanilla drop was left unchanged.");
+                        Debug.LogWarning($"[CreeperRunner] No confirmed new Huntsman ValuableObject was converted near the death position (spawnValuableCurrent {pending.InitialSpawnValuableCurrent} -> {currentCount}); vanilla drop was left unchanged.");
                     Pending.RemoveAt(p);
                 }
             }
@@ -402,7 +396,7 @@ namespace FanRunnerTestClone
                    text.IndexOf("essence", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private static float DistanceToOrigins(Vector3 position, List<Vector3> origins)
+        private static float SqrDistanceToNearestOrigin(Vector3 position, List<Vector3> origins)
         {
             float best = float.MaxValue;
             for (int i = 0; i < origins.Count; i++)

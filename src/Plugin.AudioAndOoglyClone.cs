@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using FanRunnerTestClone;
 
 namespace FanRunnerTestClone
 {
@@ -92,21 +91,21 @@ namespace FanRunnerTestClone
             // The eight name slots match the eight PatchAudioMethod calls below. The count still
             // goes up if a name does not fit.
             string[] patchedNames = new string[8];
-            int patchedCount = 0;
-            PatchAudioMethod("Play", Type.EmptyTypes, prefix, ref patched, patchedNames, ref patchedCount);
-            PatchAudioMethod("Play", new Type[] { typeof(ulong) }, prefix, ref patched, patchedNames, ref patchedCount);
-            PatchAudioMethod("PlayDelayed", new Type[] { typeof(float) }, prefix, ref patched, patchedNames, ref patchedCount);
-            PatchAudioMethod("PlayScheduled", new Type[] { typeof(double) }, prefix, ref patched, patchedNames, ref patchedCount);
-            PatchAudioMethod("PlayOneShot", new Type[] { typeof(AudioClip) }, oneShotPrefix, ref patched, patchedNames, ref patchedCount);
-            PatchAudioMethod("PlayOneShot", new Type[] { typeof(AudioClip), typeof(float) }, oneShotPrefix, ref patched, patchedNames, ref patchedCount);
+            int nameCount = 0;
+            PatchAudioMethod("Play", Type.EmptyTypes, prefix, ref patched, patchedNames, ref nameCount);
+            PatchAudioMethod("Play", new Type[] { typeof(ulong) }, prefix, ref patched, patchedNames, ref nameCount);
+            PatchAudioMethod("PlayDelayed", new Type[] { typeof(float) }, prefix, ref patched, patchedNames, ref nameCount);
+            PatchAudioMethod("PlayScheduled", new Type[] { typeof(double) }, prefix, ref patched, patchedNames, ref nameCount);
+            PatchAudioMethod("PlayOneShot", new Type[] { typeof(AudioClip) }, oneShotPrefix, ref patched, patchedNames, ref nameCount);
+            PatchAudioMethod("PlayOneShot", new Type[] { typeof(AudioClip), typeof(float) }, oneShotPrefix, ref patched, patchedNames, ref nameCount);
             MethodInfo clipAtPointPrefix = AccessTools.Method(typeof(Plugin), "MobAudioPlayClipAtPointPrefix");
-            PatchAudioMethod("PlayClipAtPoint", new Type[] { typeof(AudioClip), typeof(Vector3) }, clipAtPointPrefix, ref patched, patchedNames, ref patchedCount);
-            PatchAudioMethod("PlayClipAtPoint", new Type[] { typeof(AudioClip), typeof(Vector3), typeof(float) }, clipAtPointPrefix, ref patched, patchedNames, ref patchedCount);
+            PatchAudioMethod("PlayClipAtPoint", new Type[] { typeof(AudioClip), typeof(Vector3) }, clipAtPointPrefix, ref patched, patchedNames, ref nameCount);
+            PatchAudioMethod("PlayClipAtPoint", new Type[] { typeof(AudioClip), typeof(Vector3), typeof(float) }, clipAtPointPrefix, ref patched, patchedNames, ref nameCount);
             // The flag is set even if some overloads failed, so patching is never retried.
             _mobAudioHooksInstalled = true;
             Logger.LogInfo(
                 "Original mob-audio playback filter installed on " + patched + " AudioSource methods" +
-                (patchedCount > 0 ? ": " + string.Join(", ", CopyNames(patchedNames, patchedCount)) : ".") +
+                (nameCount > 0 ? ": " + string.Join(", ", CopyNames(patchedNames, nameCount)) : ".") +
                 " Original non-footstep clips are removed from marked mob AudioSources and blocked on replay; known mob-named detached clips are filtered too. Four marked user replacement sources/clips and explicit footsteps are allow-listed.");
         }
 
@@ -197,16 +196,16 @@ namespace FanRunnerTestClone
                     return; // REPOLib can load after the Plugin instance is created.
                 }
 
-                Type enemies = repoLib.GetType("REPOLib.Modules.Enemies", false);
-                Type networkPrefabs = repoLib.GetType("REPOLib.Modules.NetworkPrefabs", false);
+                Type enemiesType = repoLib.GetType("REPOLib.Modules.Enemies", false);
+                Type networkPrefabsType = repoLib.GetType("REPOLib.Modules.NetworkPrefabs", false);
                 Type ooglyType = FindLoadedType("EnemyOogly");
                 Type enemyParentType = FindLoadedType("EnemyParent");
-                if (enemies == null || networkPrefabs == null || ooglyType == null || enemyParentType == null)
+                if (enemiesType == null || networkPrefabsType == null || ooglyType == null || enemyParentType == null)
                 {
                     return; // Oogly/Easter DLC or REPOLib code is not available yet.
                 }
 
-                PropertyInfo allEnemiesProperty = enemies.GetProperty("AllEnemies", StaticFlags);
+                PropertyInfo allEnemiesProperty = enemiesType.GetProperty("AllEnemies", StaticFlags);
                 IEnumerable allEnemies = allEnemiesProperty == null ? null : allEnemiesProperty.GetValue(null, null) as IEnumerable;
                 if (allEnemies == null)
                 {
@@ -268,13 +267,13 @@ namespace FanRunnerTestClone
                     return; // The registry is not fully populated. Retry on the next frame.
                 }
 
-                MethodInfo spawnEnemy = FindSpawnEnemyMethod(enemies, ooglySetup.GetType());
+                MethodInfo spawnEnemy = FindSpawnEnemyMethod(enemiesType, ooglySetup.GetType());
                 if (spawnEnemy == null)
                 {
-                    throw new MissingMethodException(enemies.FullName, "SpawnEnemy(EnemySetup, Vector3, Quaternion, bool)");
+                    throw new MissingMethodException(enemiesType.FullName, "SpawnEnemy(EnemySetup, Vector3, Quaternion, bool)");
                 }
 
-                MethodInfo registerPrefab = networkPrefabs.GetMethod(
+                MethodInfo registerPrefab = networkPrefabsType.GetMethod(
                     "RegisterNetworkPrefab",
                     StaticFlags,
                     null,
@@ -282,7 +281,7 @@ namespace FanRunnerTestClone
                     null);
                 if (registerPrefab == null)
                 {
-                    throw new MissingMethodException(networkPrefabs.FullName, "RegisterNetworkPrefab(string, GameObject)");
+                    throw new MissingMethodException(networkPrefabsType.FullName, "RegisterNetworkPrefab(string, GameObject)");
                 }
 
                 prefabHolder = new GameObject("Fan_OoglyClone_PrefabHolder");
@@ -340,7 +339,7 @@ namespace FanRunnerTestClone
                 // the clone's prefab reference. The copy therefore spawns only the clone.
                 object spawnList = Activator.CreateInstance(spawnObjectsField.FieldType);
                 IList typedList = spawnList as IList;
-                if (!(spawnList is IList))
+                if (typedList == null)
                 {
                     throw new InvalidOperationException("Oogly EnemySetup.spawnObjects is not an IList.");
                 }

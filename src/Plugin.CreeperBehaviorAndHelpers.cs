@@ -279,12 +279,12 @@ namespace FanRunnerTestClone
                     Component enemy = root.GetComponentInChildren(enemyType, true);
                     Component stateInvestigate = enemy == null ? null : enemy.GetComponent(investigateType);
                     Component cached = GetMemberValue(enemy, "StateInvestigate") as Component;
-                    object flagged = GetMemberValue(enemy, "HasStateInvestigate");
-                    bool flaggedBool = flagged is bool enabled && enabled;
+                    object hasStateInvestigateValue = GetMemberValue(enemy, "HasStateInvestigate");
+                    bool hasStateInvestigate = hasStateInvestigateValue is bool flag && flag;
                     Behaviour stateBehavior = stateInvestigate as Behaviour;
                     bool stateActive = stateBehavior != null && stateBehavior.isActiveAndEnabled;
                     if (stateInvestigate != null && cached == stateInvestigate &&
-                        flaggedBool && stateActive && investigateHandler != null)
+                        hasStateInvestigate && stateActive && investigateHandler != null)
                     {
                         Logger.LogInfo("Huntsman native sound path present: EnemyStateInvestigate is active and cached by Enemy; EnemyHunter.OnInvestigate exists. No custom sight or sound logic was applied.");
                     }
@@ -293,7 +293,7 @@ namespace FanRunnerTestClone
                         Logger.LogWarning("Huntsman native sound-path check incomplete: " +
                             "EnemyStateInvestigate=" + (stateInvestigate != null) +
                             ", cached=" + (cached == stateInvestigate) +
-                            ", HasStateInvestigate=" + flaggedBool +
+                            ", HasStateInvestigate=" + hasStateInvestigate +
                             ", active=" + stateActive +
                             ", EnemyHunter.OnInvestigate=" + (investigateHandler != null) +
                             ". The mod does not replace or force the vanilla sound system.");
@@ -698,7 +698,7 @@ namespace FanRunnerTestClone
         private static int GetCollectionCount(object value)
         {
             if (value == null) return 0;
-            if (value is System.Collections.ICollection collection) return collection.Count;
+            if (value is ICollection collection) return collection.Count;
             PropertyInfo count = value.GetType().GetProperty("Count", InstanceFlags);
             object result = count == null ? null : count.GetValue(value, null);
             return result is int intCount ? intCount : 0;
@@ -710,7 +710,7 @@ namespace FanRunnerTestClone
         /// </summary>
         private static Type FindLoadedType(string fullName)
         {
-            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Type found = assembly.GetType(fullName, false);
                 if (found != null) return found;
