@@ -131,7 +131,7 @@ namespace FanRunnerTestClone
                 // passed since the first conversion. Otherwise it stays until ExpiresAt, which is
                 // 7 s after the death.
                 bool done = expectedNewValuables > 0 && pending.ConvertedCount >= expectedNewValuables &&
-                                      pending.FirstDropFoundAt >= 0f && Time.unscaledTime >= pending.FirstDropFoundAt + KeepScanningAfterFirstDrop;
+                            pending.FirstDropFoundAt >= 0f && Time.unscaledTime >= pending.FirstDropFoundAt + KeepScanningAfterFirstDrop;
                 bool expired = Time.unscaledTime >= pending.ExpiresAt;
                 if (done || expired)
                 {
